@@ -1,0 +1,51 @@
+using System;
+using MilaVio;
+
+
+namespace Zajel
+{
+  public class cStructer
+  {
+    public cStructer()
+    {
+
+    }
+    public struct Order_Details
+    {
+      internal DateTime BusDate;
+      internal int UserId;
+      internal string UserName;
+      internal int BankId;
+      internal int Br_From;
+      internal int Br_To;
+      internal int App_Id;
+      internal bool Is_HQ;
+      internal bool Is_Valid;
+      internal string Order;
+      internal int Error;
+      internal string Error_Desc;
+    }
+
+    public struct Active
+    {
+      internal MilaVio.Main Obrilio;
+      internal int UserId;
+      internal string UserName;
+      internal int BranchId;
+      internal bool Is_HQ;
+      internal DateTime LastUse;
+      internal string Order;
+      internal DateTime BusDate;
+    }
+
+    public struct AccountChek
+    {
+      internal long Acc_Id;
+      internal string Ac_Num;
+      internal int CCY;
+      internal long Error;
+      internal string ErrDesc;
+    }
+
+  }
+}
