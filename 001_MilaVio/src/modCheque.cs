@@ -130,9 +130,16 @@ namespace MilaVio
             return Internal_Chq_Get_State(AccId, ChqNo, ref SDate, ref Rias);
         }
 
+        /// <summary>
+        /// Records a cheque's state and reason (7 held, 0 released) where ECS_Get_Chq_State reads
+        /// them; returns "" or the error text.
+        /// </summary>
         internal string Internal_Chq_Set_State(long AccId, long ChqNo, int State, string Rias = "")
         {
-            return "";
+            p_Glb.DB.ExecuteNonQuery("INSERT INTO ECS_Chq_State(CS_AccId,CS_ChqNo,CS_State,CS_Date,CS_Rias)VALUES(@AccId,@ChqNo,@State,@Date,@Rias)",
+                new System.Data.SqlClient.SqlParameter("@AccId", AccId), new System.Data.SqlClient.SqlParameter("@ChqNo", ChqNo), new System.Data.SqlClient.SqlParameter("@State", State),
+                new System.Data.SqlClient.SqlParameter("@Date", p_Glb.Vars.p_Business_Date), new System.Data.SqlClient.SqlParameter("@Rias", modFunc.FixNull(Rias)));
+            return p_Glb.Vars.p_Error_Desc;
         }
 
         /// <summary>

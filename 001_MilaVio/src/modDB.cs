@@ -46,6 +46,23 @@ namespace MilaVio
             }
             return dt;
         }
+        /// <summary>
+        /// The same as FillDataTable(sql), with the values passed as parameters.
+        /// </summary>
+        public DataTable FillDataTable(string sql, params SqlParameter[] prm)
+        {
+            DataTable dt = new DataTable();
+            if (p_Glb.Vars.p_Conn.State == ConnectionState.Open)
+            {
+                SqlDataAdapter da = new SqlDataAdapter(sql, p_Glb.Vars.p_Conn);
+                da.SelectCommand.Parameters.AddRange(prm);
+                try { da.Fill(dt); }
+                catch (Exception) { }
+                da.SelectCommand.Parameters.Clear();
+                da.Dispose();
+            }
+            return dt;
+        }
         public long IDENTITY()
         {
             long ID = 0;
@@ -87,6 +104,27 @@ namespace MilaVio
                 p_Glb.Vars.p_hasError = false;
                 p_Glb.Vars.p_Error_Desc = "Connection Close!";
             }
+            return p_Glb.Vars.p_hasError;
+        }
+        /// <summary>
+        /// The same as ExecuteNonQuery(sql), with the values passed as parameters.
+        /// </summary>
+        public bool ExecuteNonQuery(string sql, params SqlParameter[] prm)
+        {
+            p_Glb.Vars.p_Error_Desc = "";
+            p_Glb.Vars.p_hasError = false;
+            if (p_Glb.Vars.p_Conn.State == ConnectionState.Open)
+            {
+                SqlCommand cmdI = new SqlCommand(sql, p_Glb.Vars.p_Conn);
+                cmdI.CommandTimeout = p_Glb.Vars.p_SystemTimeout;
+                cmdI.Parameters.AddRange(prm);
+                try { cmdI.ExecuteNonQuery(); p_Glb.Vars.p_hasError = true; }
+                catch (Exception e) { p_Glb.Vars.p_Error_Desc = e.Message; }
+                cmdI.Parameters.Clear();
+                cmdI.Dispose();
+            }
+            else
+                p_Glb.Vars.p_Error_Desc = "Connection Close!";
             return p_Glb.Vars.p_hasError;
         }
         /// <summary>

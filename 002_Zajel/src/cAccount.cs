@@ -4,6 +4,7 @@ using MilaVio;
 using System.Drawing.Imaging;
 using System.Drawing;
 using System.IO;
+using static Zajel.cStructer;
 
 namespace Zajel
 {
@@ -206,8 +207,8 @@ namespace Zajel
             if (AccChek.Error == 0)
             {
                 string Acc_Num = Act.Obrilio.Account.Get_Acc_Num(Acc_Id);
-                string CCY_Name = Act.Obrilio.Account.Get_CCY_Details(Acc_Id);
-                string CCY_Format = Act.Obrilio.Account.Get_CCY_Details(Acc_Id);
+                string CCY_Name = Act.Obrilio.Account.Get_CCY_Details(Acc_Id).Name;
+                string CCY_Format = Act.Obrilio.Account.Get_CCY_Details(Acc_Id).Format;
                 DataTable TReport = Act.Obrilio.Account.Get_History(Acc_Id, sDate, new DateTime(), (lang == 1), 0, true, true, false);
 
                 if (Page < 1) { Page = 1; }

@@ -38,6 +38,11 @@ namespace Zajel
       internal DateTime BusDate;
     }
 
+    /// <summary>
+    /// Columns of Get_History(..., Ignore_Format: true, Ignore_MergeDescription: true).
+    /// </summary>
+    internal enum TRANSACTION_COL { TR_ID = 0, TR_DATE_STR = 1, REFERANCE = 2, NARRAT = 3, US_NARRAT = 4, MVM_AMOUNT = 5, MVM_OUT_AMOUNT = 6 }
+
     public struct AccountChek
     {
       internal long Acc_Id;

@@ -98,7 +98,7 @@ namespace Zajel
             {
               if (Kids[i].AccId != 0 && Kids[i].Amount != 0 && Kids[i].Group == gr)
               {
-                Act.Obrilio.Transaction.Kaid.Add_Item(Kids[i].AccId, Kids[i].Amount, Kids[i].Desc, Kids[i].Code, Ccy, Kids[i].Chq, func: Kids[i].Func, IgnoreBalance: Kids[i].IgnoreBalance);
+                Act.Obrilio.Transaction.Kaid.Add_Item(Kids[i].AccId, Kids[i].Amount, Kids[i].Desc, Kids[i].Code, Ccy, Kids[i].Chq, Func: Kids[i].Func, IgnoreBalance: Kids[i].IgnoreBalance);
                 nFound++;
               }
             }
