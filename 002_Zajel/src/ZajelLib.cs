@@ -85,7 +85,7 @@ namespace Zajel
             }
             else
             {
-                jo.body = request;
+                jo.body = clsSecBase64.ReSec(request);
                 r = jo.GetValue("cmd").ToLower();
                 string key = jo.GetValue("key");
                 createTag = jo.GetValue("tag");
