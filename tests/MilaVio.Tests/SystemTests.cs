@@ -28,6 +28,16 @@ public class SystemTests
     }
 
     [Fact]
+    public void OpenConnection_to_a_server_that_does_not_answer_gives_101()
+    {
+        var m = new Main();
+        string db = "TST_2026";
+        Assert.False(m.System.OpenConnection("127.0.0.1,1", ref db, 35));
+        Assert.Equal(101, m.System.LastError);
+        Assert.Null(m.System.Session_Id);
+    }
+
+    [Fact]
     public void OpenConnection_on_newest_yearly_database_loads_branch_and_refuses_without_licence()
     {
         var m = Lib.Open(User: null);

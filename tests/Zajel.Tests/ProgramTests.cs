@@ -16,8 +16,8 @@ public class ProgramTests
         l.Start();
         Port = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
-        string exe = Path.Combine(Path.GetDirectoryName(typeof(Zajel.HttpServer).Assembly.Location), "Zajel.exe");
-        var psi = new ProcessStartInfo("mono", $"\"{exe}\" port={Port} db={Db} server={TestDb.Server}") { UseShellExecute = false, RedirectStandardOutput = true };
+        string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Zajel.exe");
+        var psi = new ProcessStartInfo("mono", $"\"{exe}\" port={Port} db={Db} server={TestDb.Server}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         psi.EnvironmentVariables["Temp"] = Path.GetTempPath();
         var p = Process.Start(psi);
@@ -48,6 +48,7 @@ public class ProgramTests
             Assert.Contains("\"error\" : 140", r);
             Assert.Contains("\"db\" : \"ZTS_2026\"", r);
         }
-        finally { p.Kill(); }
+        catch (Exception e) { throw new Exception(p.HasExited ? p.StandardError.ReadToEnd() : e.ToString(), e); }
+        finally { if (!p.HasExited) p.Kill(); }
     }
 }
