@@ -24,3 +24,53 @@ INSERT INTO ECS_Master(Ma_AccId, Ma_AcNum, Ma_Ccy, Ma_Name, Ma_ConfAcc, Ma_AccTy
  (1002, '1002', 434, N'Customer A', 1, 2, 50000, 0),
  (1999, '1999', 434, N'Tester own account', 1, 2, 0, 0)
 GO
+-- L1-L10 -------------------------------------------------------------------------------------
+-- Accounts 2000-2999: lookups, statement (with the history database), balances, notes,
+-- signatures, IBAN and the Zajel customer data. 2001 is read only; 2010-2012 are changed by the
+-- Zajel tests. 2002 is 2001's USD account (same number, same customer).
+INSERT INTO ECS_System_Error(Err_ID, Err_Desc) SELECT 9000, N'ليس لديك صلاحية' WHERE NOT EXISTS (SELECT 1 FROM ECS_System_Error WHERE Err_ID = 9000)
+GO
+INSERT INTO ECS_Master(Ma_AccId, Ma_AcNum, Ma_Ccy, Ma_Name, Ma_AcState, Ma_ConfAcc, Ma_AccType, Ma_CustType, Ma_CustClass, Ma_SC06, Ma_SC14, Ma_SC16, Ma_CBalance, Ma_DBalance, Ma_Mobile) VALUES
+ (2001, '2001', 434, N'أحمد علي', 0, 1, 2, 1, 3, 4, 1, 5, 126000, -20000, N'0912345678'),
+ (2002, '2001', 840, N'أحمد علي', 0, 1, 2, 1, 3, 0, 1, 0, 700, 0, N'00218912345678'),
+ (2003, '2003', 434, N'سالم', 2, 1, 3, 2, 1, 0, 0, 0, 0, 0, NULL),
+ (2004, '2004', 434, N'Plain', 0, 1, 2, 1, 1, 0, 0, 0, 0, 0, NULL),
+ (2010, '2010', 434, N'Zajel codes', 0, 1, 2, 1, 1, 0, 0, 0, 0, 0, NULL),
+ (2011, '2011', 434, N'Zajel attrib', 0, 1, 2, 1, 1, 0, 0, 0, 0, 0, NULL),
+ (2012, '2012', 434, N'Zajel update', 0, 1, 2, 1, 1, 0, 0, 0, 0, 0, N'0910000000')
+GO
+INSERT INTO ECS_Master_Names(MN_Acc_Id, MN_LatinName, MN_NiceName) VALUES (2001, N'Ahmed Ali', N'أبو علي'), (2003, N'Salem', N'سلومة')
+GO
+INSERT INTO ECS_Master_SC(MS_AccId, MA_SC39, MA_Zajel_Id, MA_Zajel_Pass, MA_Zajel_Attrib) VALUES
+ (2001, '10100', '7788', '123456', '101'), (2002, NULL, '7788', NULL, '0'), (2010, NULL, '1', NULL, NULL),
+ (2011, NULL, NULL, NULL, NULL), (2012, NULL, '5', NULL, '0')
+GO
+INSERT INTO ECS_Transaction(TR_AccId, TR_AcNum, TR_AccCcy, TR_Date, TR_Code, TR_Amount, TR_DF, TR_Func) VALUES
+ (2001, '2001', 434, '2025-12-31', 44, 70000, 0, NULL), (2001, '2001', 434, '2026-02-01', 10, 50000, 0, NULL),
+ (2001, '2001', 434, '2026-03-05', 20, -20000, 0, 7), (2001, '2001', 434, '2026-06-10', 10, 5000, 0, NULL),
+ (2001, '2001', 434, '2026-06-15', 20, -2500, 100, NULL), (2001, '2001', 434, '2026-06-15 10:30', 10, 1000, 0, NULL),
+ (2002, '2001', 840, '2026-06-01', 10, 700, 0, NULL)
+GO
+INSERT INTO ECS_Transaction_Details(TD_Id, TD_Desc, TD_Chq) SELECT TR_Id, N'Salary Feb', NULL FROM ECS_Transaction WHERE TR_AccId = 2001 AND TR_Amount = 50000
+GO
+INSERT INTO ECS_Transaction_Details(TD_Id, TD_Desc, TD_Chq) SELECT TR_Id, N'Cash out', N'1234' FROM ECS_Transaction WHERE TR_AccId = 2001 AND TR_Amount = -20000
+GO
+INSERT INTO ECS_Transaction_Details(TD_Id, TD_Desc, TD_Chq) SELECT TR_Id, N'Bonus', NULL FROM ECS_Transaction WHERE TR_AccId = 2001 AND TR_Amount = 5000
+GO
+INSERT INTO TST_HS.dbo.ECS_Transaction_History(TR_Id, TR_AccId, TR_Date, TR_Code, TR_Amount, TR_DF) VALUES
+ (2000001, 2001, '2025-03-10', 10, 100000, 0), (2000002, 2001, '2025-11-20', 20, -30000, 0), (2000003, 2001, '2025-12-01', 20, -999, 100)
+GO
+INSERT INTO TST_HS.dbo.ECS_Transaction_Details_Hist(TD_Id, TD_Desc, TD_Chq) VALUES (2000001, N'Opening deposit', NULL), (2000002, N'Rent', N'555')
+GO
+INSERT INTO TST_2025.dbo.ECS_Currency(CCY_Id, CCY_Desc, CCY_Short, CCY_Symbol, CCY_Zero) SELECT 434, N'دينار ليبي', N'LYD', N'LD', 3 WHERE NOT EXISTS (SELECT 1 FROM TST_2025.dbo.ECS_Currency WHERE CCY_Id = 434)
+GO
+INSERT INTO TST_2025.dbo.ECS_Transaction(TR_AccId, TR_AcNum, TR_AccCcy, TR_Date, TR_Code, TR_Amount, TR_DF) VALUES (2001, '2001', 434, '2025-03-10', 10, 100000, 0), (2001, '2001', 434, '2025-11-20', 20, -30000, 0)
+GO
+INSERT INTO ECS_Customer_Notes(CN_AccId, CN_SDate, CN_EDate, CN_Notes, CN_Show, CN_Ignore) VALUES (2001, '2026-01-01', '2026-12-31', N'Call before paying', 1, 0), (2001, '2026-02-01', NULL, N'ID renewed', 0, 1)
+GO
+INSERT INTO ECS_Facility(FC_AccId, FC_Amount) VALUES (2001, 200000)
+GO
+INSERT INTO ECS_Res_Balance(RB_AccId, RB_Date, RB_ResReas, RB_Amount, RB_Desc) VALUES (2001, '2026-06-01', 1, 15000, N'Hold 1'), (2001, '2026-06-12', 2, 5000, N'Hold 2')
+GO
+INSERT INTO TST_SG.dbo.ECS_Signature(SG_AccId, SG_Active, SG_Image1) VALUES (2001, 0, 0x00), (2001, 1, 0x89504E470D0A1A0A0000000D49484452), (2003, 0, 0x0102)
+GO
