@@ -150,7 +150,7 @@ namespace Zajel
             for (int i = 0; i < txt.Length; i++)
             {
                 string ch = txt.Substring(i, 1);
-                int I = ar_List.IndexOf(ch);
+                int I = ar_List.IndexOf(ch, StringComparison.Ordinal);
                 if (I >= 0)
                 {
                     sRet += un_List.Substring(I, 1);
@@ -170,7 +170,7 @@ namespace Zajel
             for (int i = 0; i < txt.Length; i++)
             {
                 string ch = txt.Substring(i, 1);
-                int I = un_List.IndexOf(ch);
+                int I = un_List.IndexOf(ch, StringComparison.Ordinal);
                 if (I >= 0)
                 {
                     sRet += ar_List.Substring(I, 1);
