@@ -78,11 +78,11 @@ namespace Zajel
           {
             sfg = "1";
           }
-          sfg = sfg + "00";
           ss = modFunc.FixVal(dt.Rows[0]["Ma_AcState"]);
           acnum = dt.Rows[0]["Ma_AcNum"].ToString().Trim();
           Ccy = modFunc.FixVal(dt.Rows[0]["Ma_Ccy"]);
         }
+        sfg = sfg + "00";
         bool isStop = sfg.Substring(0, 1) == "1";
         bool byPassStop = sfg.Substring(1, 1) == "1";
 
@@ -113,7 +113,7 @@ namespace Zajel
       string sErrDesc = "";
 
       DataTable dt = new DataTable();
-      if (sql.Trim().ToUpper().Substring(0, 7) != "SELECT ")
+      if ((sql.Trim().ToUpper() + "       ").Substring(0, 7) != "SELECT ")
       {
         sql = "xxx" + sql;
       }
