@@ -452,7 +452,7 @@ namespace Zajel
                     for (int i = 0; i < Dr.Length; i++)
                     {
                         string subOpt = "";
-                        string[] ss = Dr[i].Split('^');
+                        string[] ss = (Dr[i] + "^^").Split('^');
                         string tr_date = ss[0];
                         double amount = modFunc.FixDval(ss[1]);
                         string dc = ss[2];
