@@ -116,6 +116,7 @@ namespace Zajel
               }
               catch (Exception)
               {
+                nRet = 0;
               }
               if (nRet == 0)
               {
