@@ -626,11 +626,11 @@ namespace MilaVio
                // الشيك مسحوب
                 if (!p_Glb.Cheque.Internal_Chq_Undo_Use(AccId, ChqNo))
                     p_Glb.Vars.p_ErrorNumber = 9219;
-                     if (p_Glb.Vars.p_ErrorNumber == 0)
+            }
+            if (p_Glb.Vars.p_ErrorNumber == 0 & !Without_Effict)
                 {
                     // Removing a credit lowers the credit total. Removing a debit, which is
-                    // negative, raises the debit total back toward zero. Note that this balance
-                    // update is nested inside the cheque branch.
+                    // negative, raises the debit total back toward zero.
                     if (Amount > 0)
                         NCBalance -= Amount;
                     else
@@ -639,7 +639,6 @@ namespace MilaVio
 
                     p_Glb.DB.ExecuteNonQuery(string.Format(SQL, AccId, NCBalance, NDBalance));
                 }
-            }
             if (p_Glb.Vars.p_ErrorNumber == 0 & ChqNo != 0 & Without_Effict)
             {
                 // التأكد من ان الشيك مستخدم من قبل
