@@ -200,7 +200,7 @@ namespace MilaVio
             }
 
             if (Accsq != "")
-            { Accsq = Accsq.Substring(0, Accsq.Length - 3);}
+            { Accsq = "(" + Accsq.Substring(0, Accsq.Length - 3) + ")";}
             // Only accounts in currency 434 are changed.
             string SQL = "UPDATE DORDANOR_Master_SC SET MA_ISO_Card_state = " + State.ToString() + " FROM DORDANOR_Master_SC INNER JOIN DORDANOR_Master ON DORDANOR_Master_SC.MS_AccId = DORDANOR_Master.Ma_AccId WHERE(DORDANOR_Master.Ma_Ccy = 434) AND " + Accsq;
             p_Glb.DB.ExecuteNonQuery(SQL);
