@@ -946,7 +946,7 @@ namespace MilaVio
                 else
                     p_Glb.DB.Sql_RollBack(false);
             }
-            if (RetVal == 0)
+            if (RetVal == 0 & EnableChangeToRes)
             {
                 Res = p_Glb.Resierve.InternalReserveAdd(AccId, Amount, -1, Desc); // -1 نوع تجميد للرسوم
                 string SQL = string.Format("INSERT INTO ECS_Res_System(RS_ResId,AcCharg_Id,Tr,Func)VALUES({0},{1},{2},{3});", Res, ChargAccId, Tr, Func);
@@ -956,8 +956,8 @@ namespace MilaVio
         }
         /// <summary>
         /// Retries each deferred charge (reserve type -1) on the account. A reserve is released
-        /// only when its charge posts. EnableChangeToRes is false, but a failed retry still adds a
-        /// new reserve, because that parameter is unused.
+        /// only when its charge posts; EnableChangeToRes is false, so a failed retry adds no new
+        /// reserve.
         /// </summary>
         public void Internal_Check_Sysyem_Charge_Res(long AccId)
         {

@@ -67,6 +67,10 @@ public class VoucherTests
         m.Transaction.Kaid.Add_Item(3002, 100, CCy: 840);
         Assert.NotEqual("", m.Transaction.Kaid.Test_Add());
         Assert.Equal(rows, Live.Num("SELECT COUNT(*) FROM ECS_Transaction"));
+        m.Transaction.Kaid.Clear();
+        m.Transaction.Kaid.Add_Item(3001, -100000001);
+        m.Transaction.Kaid.Add_Item(3005, 100000001);
+        Assert.True(m.Transaction.Kaid.Kaid_Add(IgnoreUserLimit: true) > 0);
     }
 
     [Fact]
@@ -119,5 +123,20 @@ public class VoucherTests
         Assert.Equal(df + 1000 - 300, Live.Bal(3012));
         Assert.Equal(fee + 300, Live.Bal(3013));
         Assert.Equal(0, Live.Num("SELECT COUNT(*) FROM ECS_Res_Balance WHERE RB_AccId = 3012"));
+        Live.Kaid(m, (3001, -1000), (3008, 1000));
+        Assert.Equal(so + 2000 - 700, Live.Bal(3008));   // paid once this month
+    }
+
+    [Fact]
+    public void A_deferred_charge_waits_for_enough_funds_and_stays_one_hold()
+    {
+        var m = Lib.Open();
+        long fee = Live.Bal(3013);
+        Live.Kaid(m, (3001, -100), (3014, 100));
+        Assert.Equal(300, Live.Num("SELECT SUM(RB_Amount) FROM ECS_Res_Balance WHERE RB_AccId = 3014 AND RB_ResReas = -1"));
+        Live.Kaid(m, (3001, -1000), (3014, 1000));
+        Assert.Equal(800, Live.Bal(3014));
+        Assert.Equal(fee + 300, Live.Bal(3013));
+        Assert.Equal(0, Live.Num("SELECT COUNT(*) FROM ECS_Res_Balance WHERE RB_AccId = 3014"));
     }
 }

@@ -38,7 +38,7 @@ INSERT INTO ECS_Master(Ma_AccId, Ma_AcNum, Ma_Ccy, Ma_Name, Ma_ConfAcc, Ma_AccTy
  (3060, '3060', 434, N'Ext', 1, 2, 0, 0, 0, 0, 0), (3061, '3061', 434, N'Ext to', 1, 2, 0, 0, 0, 0, 0),
  (3062, '3062', 434, N'ISO', 1, 2, 0, 0, 0, 0, 0), (3063, '3063', 434, N'ISO to', 1, 2, 0, 0, 0, 0, 0),
  (3070, '3070', 434, N'Card LYD', 1, 2, 0, 0, 0, 0, 0), (3071, '3071', 840, N'Card USD', 1, 2, 0, 0, 0, 0, 0),
- (3080, '3080', 434, N'Trans', 1, 2, 0, 0, 0, 0, 0)
+ (3080, '3080', 434, N'Trans', 1, 2, 0, 0, 0, 0, 0), (3014, '3014', 434, N'Deferred 2', 1, 2, 0, 1, 0, 0, 0)
 GO
 INSERT INTO ECS_Master_SC(MS_AccId, MA_ISO_Card_Num, MA_ISO_Card_state) VALUES (3070, N'old', 0), (3071, N'old', 0)
 GO
@@ -49,9 +49,9 @@ GO
 INSERT INTO ECS_StandingOrder(SO_Contract_Id, SO_AccId, SO_AccId2, SO_Desc, SO_FirstAmount, SO_RegularAmount, SO_FinalAmount, SO_StartDate, SO_Frequency, SO_TRCode, SO_DbtTrCode, SO_Balance, SO_CurBalance) VALUES
  (0, 3009, 3008, N'Order', 0, 700, 0, '2026/01/01', 1, 10, 20, 0, 0), (77, 3011, 3010, N'Loan', 0, 400, 0, '2026/01/01', 1, 10, 20, 1000, 1000)
 GO
-INSERT INTO ECS_Res_Balance(RB_AccId, RB_Date, RB_ResReas, RB_Amount, RB_Desc) VALUES (3012, '2026/06/10', -1, 300, N'Fee')
+INSERT INTO ECS_Res_Balance(RB_AccId, RB_Date, RB_ResReas, RB_Amount, RB_Desc) VALUES (3012, '2026/06/10', -1, 300, N'Fee'), (3014, '2026/06/10', -1, 300, N'Fee')
 GO
-INSERT INTO ECS_Res_System(RS_ResId, AcCharg_Id, Tr, Func) SELECT RB_Id, 3013, 10, 1600 FROM ECS_Res_Balance WHERE RB_AccId = 3012
+INSERT INTO ECS_Res_System(RS_ResId, AcCharg_Id, Tr, Func) SELECT RB_Id, 3013, 10, 1600 FROM ECS_Res_Balance WHERE RB_AccId IN (3012, 3014)
 GO
 INSERT INTO ECS_Tier(Ti_Id, TI_Key, Ti_Max, Ti_MinVal) VALUES (N'FEE3', 3001, 4, 2)
 GO
