@@ -504,3 +504,17 @@ BEGIN
     Ma_DBalance = (SELECT ISNULL(SUM(TR_Amount), 0) FROM ECS_Transaction WHERE ECS_Transaction.TR_AccId = ECS_Master.Ma_AccId AND TR_DF < 100 AND TR_Amount < 0)
 END
 GO
+
+-- Error texts -------------------------------------------------------------------------------
+-- The numbers the code raises outside modObrilio.Get_Error_Desc's own list; Get_Error_Desc reads
+-- them here, and a refusal with no text reads as success (permission checks, Test_Add).
+INSERT INTO ECS_System_Error(Err_ID, Err_Desc) VALUES
+ (8010, N'لم يتم تجميع القيد'), (9000, N'لا توجد صلاحية لهذه العملية'), (9100, N'رقم الحساب غير صحيح'),
+ (9101, N'حساب غير مؤكد'), (9103, N'الحساب مغلق'), (9111, N'الحساب مخفي او سري'), (9200, N'الحركة غير موجودة'),
+ (9201, N'لا يمكن اجراء حركة على حساب المستخدم'), (9204, N'المبلغ يتجاوز سقف المستخدم'),
+ (9205, N'الحركة مؤكدة بواسطة مستخدم أخر'), (9206, N'الحركة ليست بتاريخ العمل'),
+ (9208, N'لا يمكن حذف الحركة التي قمت بادراجها'), (9209, N'القيد غير متوازن'),
+ (9210, N'لا يمكن ادراج قيد بمبلغ صفر'), (9215, N'العملية مخالفة لشروط فتح الحساب'),
+ (9216, N'هذه العملية مخالفة لرصيد الحساب'), (9217, N'لا يوجد سعر لهذه العملة بالنسبة للعملة المحلية'),
+ (9701, N'لا يمكن التعامل مع هذا الصك'), (9702, N'الصك مستخدم'), (9712, N'الصك ملغي')
+GO

@@ -626,11 +626,11 @@ namespace MilaVio
                // الشيك مسحوب
                 if (!p_Glb.Cheque.Internal_Chq_Undo_Use(AccId, ChqNo))
                     p_Glb.Vars.p_ErrorNumber = 9219;
-                     if (p_Glb.Vars.p_ErrorNumber == 0)
+            }
+            if (p_Glb.Vars.p_ErrorNumber == 0 & !Without_Effict)
                 {
                     // Removing a credit lowers the credit total. Removing a debit, which is
-                    // negative, raises the debit total back toward zero. Note that this balance
-                    // update is nested inside the cheque branch.
+                    // negative, raises the debit total back toward zero.
                     if (Amount > 0)
                         NCBalance -= Amount;
                     else
@@ -639,7 +639,6 @@ namespace MilaVio
 
                     p_Glb.DB.ExecuteNonQuery(string.Format(SQL, AccId, NCBalance, NDBalance));
                 }
-            }
             if (p_Glb.Vars.p_ErrorNumber == 0 & ChqNo != 0 & Without_Effict)
             {
                 // التأكد من ان الشيك مستخدم من قبل
@@ -947,7 +946,7 @@ namespace MilaVio
                 else
                     p_Glb.DB.Sql_RollBack(false);
             }
-            if (RetVal == 0)
+            if (RetVal == 0 & EnableChangeToRes)
             {
                 Res = p_Glb.Resierve.InternalReserveAdd(AccId, Amount, -1, Desc); // -1 نوع تجميد للرسوم
                 string SQL = string.Format("INSERT INTO ECS_Res_System(RS_ResId,AcCharg_Id,Tr,Func)VALUES({0},{1},{2},{3});", Res, ChargAccId, Tr, Func);
@@ -957,8 +956,8 @@ namespace MilaVio
         }
         /// <summary>
         /// Retries each deferred charge (reserve type -1) on the account. A reserve is released
-        /// only when its charge posts. EnableChangeToRes is false, but a failed retry still adds a
-        /// new reserve, because that parameter is unused.
+        /// only when its charge posts; EnableChangeToRes is false, so a failed retry adds no new
+        /// reserve.
         /// </summary>
         public void Internal_Check_Sysyem_Charge_Res(long AccId)
         {
