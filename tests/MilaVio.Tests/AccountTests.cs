@@ -141,7 +141,7 @@ public class AccountTests
     {
         var m = Lib.Open(User: "nopower");
         var e = Assert.Throws<InvalidOperationException>(() => m.Account.Get_History(2001, new DateTime(2026, 1, 1)));
-        Assert.Equal("ليس لديك صلاحية", e.Message);
+        Assert.Equal("لا توجد صلاحية لهذه العملية", e.Message);
         Assert.Equal(9000, m.System.LastError);
         Assert.Throws<InvalidOperationException>(() => m.Account.Get_Act_Balance(2001));
         Assert.Throws<InvalidOperationException>(() => m.Account.Get_BalanceDetailed(2001));
