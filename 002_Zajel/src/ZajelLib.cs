@@ -67,11 +67,11 @@ namespace Zajel
             string r = "";
             Add_IIS_Log("< " + request);
             int x_sec_kind = 0;
-            if (request.Substring(0, 3).Trim() == "#~#")
+            if ((request + "   ").Substring(0, 3).Trim() == "#~#")
             {
                 x_sec_kind = 1;
             }
-            else if (request.Substring(0, 3).Trim() == "#^#") {
+            else if ((request + "   ").Substring(0, 3).Trim() == "#^#") {
                 x_sec_kind = 2;
             }
             bool openCmd = false;

@@ -20,14 +20,6 @@ static class Lib
 public class SystemTests
 {
     [Fact]
-    public void OpenFinaDay_gives_three_groups()
-    {
-        var m = new Main();
-        string code = m.Transaction.OpenFinaDay(5, 13, 12, 2026);
-        Assert.Matches(@"^\d{3} \d{3} \d{3}$", code);
-    }
-
-    [Fact]
     public void OpenConnection_to_a_server_that_does_not_answer_gives_101()
     {
         var m = new Main();

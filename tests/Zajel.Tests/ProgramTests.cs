@@ -47,6 +47,7 @@ public class ProgramTests
             string r = Call(port, "{\"cmd\": \"account_info\", \"acc_num\": \"1002\"}");
             Assert.Contains("\"error\" : 140", r);
             Assert.Contains("\"db\" : \"ZTS_2026\"", r);
+            Assert.Contains("\"error\" : 140", Call(port, "{}"));
         }
         catch (Exception e) { throw new Exception(p.HasExited ? p.StandardError.ReadToEnd() : e.ToString(), e); }
         finally { if (!p.HasExited) p.Kill(); }
