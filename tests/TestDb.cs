@@ -26,8 +26,8 @@ static class TestDb
 
     /// <summary>
     /// Drops and makes PREFIX_2025 (an older yearly database), PREFIX_2026 (the live one),
-    /// PREFIX_HS and PREFIX_SG once per test run, then runs the data script (written with the
-    /// prefix TST_) in PREFIX_2026.
+    /// PREFIX_HS and PREFIX_SG once per test run, then runs tests/base.sql and the project's data
+    /// script (written with the prefix TST_) in PREFIX_2026.
     /// </summary>
     public static void Make(string Prefix, string DataFile)
     {
@@ -42,6 +42,7 @@ static class TestDb
                 Exec("master", "CREATE DATABASE " + Prefix + dbs[i, 0], true);
                 RunFile(Prefix + dbs[i, 0], Path.Combine(sql, dbs[i, 1]), Prefix);
             }
+            RunFile(Prefix + "_2026", Path.Combine(Root, "tests", "base.sql"), Prefix);
             RunFile(Prefix + "_2026", DataFile, Prefix);
             Made = Prefix;
         }

@@ -111,7 +111,7 @@ namespace MilaVio
                 New_Attrib = New_Attrib.Substring(0, 10);
                 str_Attrib = modFunc.Get_RandomNum(8);
                 string SQ2 = "UPDATE ECS_Master_SC SET MA_Zajel_Attrib = N'{1}' WHERE MS_AccId={0}";
-                if (p_Glb.DB.ExecuteNonQuery(String.Format(SQ2, Acc_Id, SqlText(New_Attrib)))) str_Attrib = New_Attrib; // ExecuteNonQuery is true on success
+                if (p_Glb.DB.ExecuteNonQuery(String.Format(SQ2, Acc_Id, SqlText(New_Attrib)))) str_Attrib = New_Attrib;
             }
             else
             {
@@ -297,7 +297,7 @@ namespace MilaVio
                         " UPDATE ECS_Master_SC SET MA_Zajel_Id = N'{2}',MA_Zajel_Attrib = N'{3}' WHERE(MS_AccId = {0})";
             SQ = String.Format(SQ, Acc_Id, SqlText(Mobile), SqlText(Zajel_Id), SqlText(Zajel_Attrib), SqlText(Email), SqlText(Fax), SqlText(Telex));
             try {
-                r = p_Glb.DB.ExecuteNonQuery(SQ); // it reports a failure by its result, it does not throw
+                r = p_Glb.DB.ExecuteNonQuery(SQ);
             } catch (Exception) {
                 r = false;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.SqlClient;
 
 namespace MilaVio
 {
@@ -96,7 +97,7 @@ namespace MilaVio
         {
             p_Glb.Add_Sys_Log("Login", LoginName, WS_Id);
             DataTable dt = p_Glb.DB.FillDataTable("SELECT US_Id,US_Name,US_Password,US_CLimit,US_DLimit,US_FLimit,US_AccId FROM ECS_Users WHERE US_LoginName=@Login",
-                new global::System.Data.SqlClient.SqlParameter("@Login", modFunc.FixNull(LoginName)));
+                new SqlParameter("@Login", modFunc.FixNull(LoginName)));
             if (dt.Rows.Count == 0) return false;
             if (modFunc.FixNull(dt.Rows[0]["US_Password"]).Trim().ToLower() != p_Glb.MD5(Password)) return false;
             p_Glb.Vars.p_Current_User_Id = modFunc.FixInt(dt.Rows[0]["US_Id"]);
@@ -123,7 +124,7 @@ namespace MilaVio
         {
             p_Glb.Add_Sys_Log("RMT_SystemValue_Get", Name, Branch);
             DataTable dt = p_Glb.DB.FillDataTable("SELECT SV_Value FROM RMT_System_Values WHERE SV_Name=@Name AND SV_Branch=@Branch",
-                new global::System.Data.SqlClient.SqlParameter("@Name", modFunc.FixNull(Name)), new global::System.Data.SqlClient.SqlParameter("@Branch", Branch));
+                new SqlParameter("@Name", modFunc.FixNull(Name)), new SqlParameter("@Branch", Branch));
             return dt.Rows.Count > 0 ? modFunc.FixNull(dt.Rows[0][0]) : "";
         }
 

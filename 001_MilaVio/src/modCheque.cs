@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.SqlClient;
 
 namespace MilaVio
 {
@@ -137,8 +138,8 @@ namespace MilaVio
         internal string Internal_Chq_Set_State(long AccId, long ChqNo, int State, string Rias = "")
         {
             p_Glb.DB.ExecuteNonQuery("INSERT INTO ECS_Chq_State(CS_AccId,CS_ChqNo,CS_State,CS_Date,CS_Rias)VALUES(@AccId,@ChqNo,@State,@Date,@Rias)",
-                new System.Data.SqlClient.SqlParameter("@AccId", AccId), new System.Data.SqlClient.SqlParameter("@ChqNo", ChqNo), new System.Data.SqlClient.SqlParameter("@State", State),
-                new System.Data.SqlClient.SqlParameter("@Date", p_Glb.Vars.p_Business_Date), new System.Data.SqlClient.SqlParameter("@Rias", modFunc.FixNull(Rias)));
+                new SqlParameter("@AccId", AccId), new SqlParameter("@ChqNo", ChqNo), new SqlParameter("@State", State),
+                new SqlParameter("@Date", p_Glb.Vars.p_Business_Date), new SqlParameter("@Rias", modFunc.FixNull(Rias)));
             return p_Glb.Vars.p_Error_Desc;
         }
 
