@@ -166,7 +166,7 @@ namespace MilaVio
                 // rows are read before the trimming below.
                 if (MaxRows > 0 & p_Glb.Vars.p_Database_HS != "")
                 {
-                    string sql1 = string.Format("SELECT MIN(mn)AS Cnt,MIN(dt)AS Dat FROM(SELECT TOP({0})TR_Id AS Expr1,TR_Date AS dt FROM(SELECT TR_Id,TR_Date FROM ECS_Transaction WHERE(TR_AccId = {1})AND(TR_DF < 100)UNION  SELECT TR_Id,TR_Date FROM {2}.dbo.ECS_Transaction_History AS ECS_Transaction_1 WHERE(TR_AccId = {1})AND(TR_DF < 100))AS Tr0 ORDER BY Expr1 DESC)AS Tr1", MaxRows + 1, AccId, p_Glb.Vars.p_Database_HS);
+                    string sql1 = string.Format("SELECT MIN(Expr1)AS Cnt,MIN(dt)AS Dat FROM(SELECT TOP({0})TR_Id AS Expr1,TR_Date AS dt FROM(SELECT TR_Id,TR_Date FROM ECS_Transaction WHERE(TR_AccId = {1})AND(TR_DF < 100)UNION  SELECT TR_Id,TR_Date FROM {2}.dbo.ECS_Transaction_History AS ECS_Transaction_1 WHERE(TR_AccId = {1})AND(TR_DF < 100))AS Tr0 ORDER BY Expr1 DESC)AS Tr1", MaxRows + 1, AccId, p_Glb.Vars.p_Database_HS);
                     try
                     {
                         DataTable dt1 = p_Glb.DB.FillDataTable(sql1);
@@ -265,7 +265,7 @@ namespace MilaVio
                         }
                     }
                 }
-                catch (Exception) { }
+                catch (Exception) { p_Glb.Obrilio.RaiseInternalError(8200); }
 
 
                 // Bal is the running balance in minor units, accumulated in row order. It is
@@ -460,14 +460,17 @@ namespace MilaVio
                     Name.Nickname = modFunc.FixNull(dt.Rows[0]["MN_NiceName"]);
                     int sc = modFunc.FixInt(dt.Rows[0]["Ma_Sc14"]);
                     // When flag Sc14 is 1 and a nickname exists, the nickname replaces the main
-                    // name.
-                    if (sc == 1 & Name.Nickname != "") Name.Name = Name.Nickname;
-                    Name.Latin_Name = Name.Nickname;
+                    // and the Latin name.
+                    if (sc == 1 & Name.Nickname != "")
+                    {
+                        Name.Name = Name.Nickname;
+                        Name.Latin_Name = Name.Nickname;
+                    }
 
                 }
                 else err = p_Glb.Obrilio.Get_Error_Desc(9040);
             }
-            catch (Exception) { }
+            catch (Exception) { err = p_Glb.Obrilio.Get_Error_Desc(8200); }
             if (err != "") p_Glb.Obrilio.RaiseInternalError(err);
             return Name;
         }

@@ -42,7 +42,7 @@ namespace MilaVio
                     string SQ2 = "UPDATE ECS_Master_SC SET MA_Zajel_Code = N'{1}',MA_Zajel_Code_Time = CONVERT(DATETIME,'{2}',102) WHERE MS_AccId={0}";
                     try
                     {
-                        p_Glb.DB.ExecuteNonQuery(String.Format(SQ2, Acc_Id,str_Code,DN.ToString("yyyy-MM-dd HH:mm:ss")));
+                        if (!p_Glb.DB.ExecuteNonQuery(String.Format(SQ2, Acc_Id,str_Code,DN.ToString("yyyy-MM-dd HH:mm:ss")))) str_Code = "";
                     }
                     catch (Exception)
                     {
@@ -75,7 +75,7 @@ namespace MilaVio
                     string SQ2 = "UPDATE ECS_Master_SC SET MA_Zajel_web_id = N'{1}',MA_Zajel_Code_Time = CONVERT(DATETIME,'{2}',102) WHERE MS_AccId={0}";
                     try
                     {
-                        p_Glb.DB.ExecuteNonQuery(String.Format(SQ2, Acc_Id, str_Code, DN.ToString("yyyy-MM-dd HH:mm:ss")));
+                        if (!p_Glb.DB.ExecuteNonQuery(String.Format(SQ2, Acc_Id, str_Code, DN.ToString("yyyy-MM-dd HH:mm:ss")))) str_Code = "";
                     }
                     catch (Exception)
                     {

@@ -30,26 +30,26 @@ namespace MilaVio
                 DateTime ResDate = Convert.ToDateTime(modFunc.FixNull(Dt.Rows[0]["RB_Date"]));
                 string ResDateShort = ResDate.ToString("yyyy/MM/dd");
                 p_Glb.DB.Sql_BeginTrans(false);
-                // The hold is deleted before the balance check so its sum is no longer counted
-                // among the holds.
-                if (!p_Glb.Resierve.InternalReserveDelete(Res_Id, 0))
-                {
-                    p_Glb.DB.Sql_RollBack(false);
-                    return x;
-                }
-                long CB = 0;
-                long Baln = 0;
-                long ResB = 0;
-                p_Glb.Transaction.Internal_GetBalanceDetailed(AccId, ref Baln, ref CB, ref ResB);
-                // Available funds are balance plus facility minus holds; if they are short, the
-                // hold deletion is rolled back too.
-                if (Baln + CB - ResB < Amount)
-                {
-                    p_Glb.DB.Sql_RollBack(false);
-                    return x;
-                }
                 try
                 {
+                    // The hold is deleted before the balance check so its sum is no longer counted
+                    // among the holds.
+                    if (!p_Glb.Resierve.InternalReserveDelete(Res_Id, 0))
+                    {
+                        p_Glb.DB.Sql_RollBack(false);
+                        return x;
+                    }
+                    long CB = 0;
+                    long Baln = 0;
+                    long ResB = 0;
+                    p_Glb.Transaction.Internal_GetBalanceDetailed(AccId, ref Baln, ref CB, ref ResB);
+                    // Available funds are balance plus facility minus holds; if they are short, the
+                    // hold deletion is rolled back too.
+                    if (Baln + CB - ResB < Amount)
+                    {
+                        p_Glb.DB.Sql_RollBack(false);
+                        return x;
+                    }
                     string txtDesc = "تحويل " + Res_desc + " بتاريخ " + ResDateShort + " الى حركة";
                     p_Glb.Transaction.Internal_Item_Clear();
                     p_Glb.Transaction.Internal_Item_Add(AccId, Amount * -1, "", 71);
@@ -99,7 +99,8 @@ namespace MilaVio
             }
             // The transaction covers only the posting; the leg lookups run before it.
             p_Glb.DB.Sql_BeginTrans(false);
-            x = p_Glb.Transaction.Internal_Kaid_Add(Desc, false, false, 0, 0, 0, Func);
+            try { x = p_Glb.Transaction.Internal_Kaid_Add(Desc, false, false, 0, 0, 0, Func); }
+            catch (Exception) { x = 0; }
             if (x > 0)
                 p_Glb.DB.Sql_Commit(false);
             else

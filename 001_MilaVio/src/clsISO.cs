@@ -35,27 +35,27 @@ namespace MilaVio
                 DateTime ResDate = Convert.ToDateTime(modFunc.FixNull(Dt.Rows[0]["RB_Date"]));
                 string ResDateShort = ResDate.ToString("yyyy/MM/dd");
                 p_Glb.DB.Sql_BeginTrans(false);
-                // The hold is deleted first so its reserved sum is no longer counted in ResB when
-                // the balance is checked below.
-                if (!p_Glb.Resierve.InternalReserveDelete(Res_Id, 0))
-                {
-                    p_Glb.DB.Sql_RollBack(false);
-                    return x;
-                }
-                long CB = 0;
-                long Baln = 0;
-                long ResB = 0;
-                p_Glb.Transaction.Internal_GetBalanceDetailed(AccId, ref Baln, ref CB, ref ResB);
-                // Available funds are balance plus facility minus remaining holds. Example: 500 +
-                // 200 - 100 = 600, so an Amount of 650 is refused and the hold deletion is rolled
-                // back.
-                if (Baln + CB - ResB < Amount)
-                {
-                    p_Glb.DB.Sql_RollBack(false);
-                    return x;
-                }
                 try
                 {
+                    // The hold is deleted first so its reserved sum is no longer counted in ResB
+                    // when the balance is checked below.
+                    if (!p_Glb.Resierve.InternalReserveDelete(Res_Id, 0))
+                    {
+                        p_Glb.DB.Sql_RollBack(false);
+                        return x;
+                    }
+                    long CB = 0;
+                    long Baln = 0;
+                    long ResB = 0;
+                    p_Glb.Transaction.Internal_GetBalanceDetailed(AccId, ref Baln, ref CB, ref ResB);
+                    // Available funds are balance plus facility minus remaining holds. Example: 500
+                    // + 200 - 100 = 600, so an Amount of 650 is refused and the hold deletion is
+                    // rolled back.
+                    if (Baln + CB - ResB < Amount)
+                    {
+                        p_Glb.DB.Sql_RollBack(false);
+                        return x;
+                    }
                     string txtDesc = "تحويل " + Res_desc + " بتاريخ " + ResDateShort + " الى حركة";
                     p_Glb.Transaction.Internal_Item_Clear();
                     // Code 71 marks the debit leg and code 1 the credit leg; the two legs sum to
@@ -117,7 +117,8 @@ namespace MilaVio
             // Items are gathered before the transaction begins, so the lookups above run outside
             // it.
             p_Glb.DB.Sql_BeginTrans(false);
-            x = p_Glb.Transaction.Internal_Kaid_Add(Desc, false, false, 0, 0, 0, Func);
+            try { x = p_Glb.Transaction.Internal_Kaid_Add(Desc, false, false, 0, 0, 0, Func); }
+            catch (Exception) { x = 0; }
             if (x > 0)
                 p_Glb.DB.Sql_Commit(false);
             else
@@ -201,9 +202,10 @@ namespace MilaVio
 
             if (Accsq != "")
             { Accsq = "(" + Accsq.Substring(0, Accsq.Length - 3) + ")";}
-            // Only accounts in currency 434 are changed.
+            // Only accounts in currency 434 are changed. A list that gives no account leaves the
+            // statement incomplete, so it fails and false is returned.
             string SQL = "UPDATE DORDANOR_Master_SC SET MA_ISO_Card_state = " + State.ToString() + " FROM DORDANOR_Master_SC INNER JOIN DORDANOR_Master ON DORDANOR_Master_SC.MS_AccId = DORDANOR_Master.Ma_AccId WHERE(DORDANOR_Master.Ma_Ccy = 434) AND " + Accsq;
-            p_Glb.DB.ExecuteNonQuery(SQL);
+            if (!p_Glb.DB.ExecuteNonQuery(SQL)) x = false;
 
             return x;
         }//UpdateGroupData

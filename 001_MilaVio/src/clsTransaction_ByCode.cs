@@ -32,8 +32,15 @@ namespace MilaVio
                 // The local transaction is opened only after the permission check passes, so a
                 // denied call leaves nothing to roll back.
                 p_Glb.DB.Sql_BeginTrans(false);
-                Res = p_Glb.Transaction.Internal_TransByCode_Add(CrdAccId, DbtAccId, Trans_C_Code, Amount,ref KaidId, Trans_D_Code, CDescription,
+                try
+                {
+                    Res = p_Glb.Transaction.Internal_TransByCode_Add(CrdAccId, DbtAccId, Trans_C_Code, Amount,ref KaidId, Trans_D_Code, CDescription,
                          DDescription, ChequeNo, Brn, ValDate, User2Id, IgnoreBal, IgnoreReserve, Func, Ex_Rate, true);
+                }
+                catch (Exception)
+                {
+                    if (p_Glb.Vars.p_ErrorNumber == 0) p_Glb.Vars.p_ErrorNumber = 8200;
+                }
                 if (Res > 0)
                 {
                     string SText = CrdAccId.ToString() + "|" + DbtAccId.ToString() + "|" + Trans_C_Code.ToString()
@@ -70,7 +77,7 @@ namespace MilaVio
             bool Res = false;
             long Err = 0;
             string FunId = "TG6";
-            if (!p_Glb.Obrilio.Check_Permission(FunId)) Err = 9000;
+            if (!p_Glb.Obrilio.Check_Permission(FunId)) { Err = 9000; p_Glb.Vars.p_ErrorNumber = Err; }
 
             // Unlike Add, the transaction is opened even when permission fails; the rollback below
             // then closes it.
@@ -79,12 +86,13 @@ namespace MilaVio
             {
                 try
                 {
-                    // Exceptions are swallowed; Res stays false and the error comes from
-                    // p_ErrorNumber.
+                    // On an exception Res stays false and the error comes from p_ErrorNumber,
+                    // 8200 when none was set.
                     Res = p_Glb.Transaction.Internal_TransByCode_Delete(Trans_Id, ChkBalance, IgnoreInternalAcc);
                 }
                 catch (Exception)
                 {
+                    if (p_Glb.Vars.p_ErrorNumber == 0) p_Glb.Vars.p_ErrorNumber = 8200;
                 }
             }
 

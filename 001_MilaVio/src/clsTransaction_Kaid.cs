@@ -38,7 +38,8 @@ namespace MilaVio
             long Res_Id = 0;
             long Err = 0;
             string FunId = "TG5";
-            if (!p_Glb.Obrilio.Check_Permission(FunId)) Err = 9000;
+            // The refusal is also kept in p_ErrorNumber, where Test_Add reads it.
+            if (!p_Glb.Obrilio.Check_Permission(FunId)) { Err = 9000; p_Glb.Vars.p_ErrorNumber = Err; }
             if (Err == 0)
             {
                 // The transaction is opened only when permission passed, which is why the rollback
@@ -51,6 +52,7 @@ namespace MilaVio
                 }
                 catch (Exception)
                 {
+                    if (p_Glb.Vars.p_ErrorNumber == 0) p_Glb.Vars.p_ErrorNumber = 8200;
                 }
             }
 
@@ -79,12 +81,12 @@ namespace MilaVio
             long Err = 0;
             bool Res = false;
 
-            // Opened before the permission check; when permission fails (Err 9000) no rollback
-            // follows.
+            // Opened before the permission check; when permission fails (Err 9000) the rollback
+            // below closes it.
             p_Glb.DB.Sql_BeginTrans(false);
             string FunId = "TG6";
 
-            if (!p_Glb.Obrilio.Check_Permission(FunId)) Err = 9000;
+            if (!p_Glb.Obrilio.Check_Permission(FunId)) { Err = 9000; p_Glb.Vars.p_ErrorNumber = Err; }
             else
             {
                 try
@@ -94,6 +96,7 @@ namespace MilaVio
                 catch (Exception Ex)
                 {
                     StrErr = Ex.Message;
+                    if (p_Glb.Vars.p_ErrorNumber == 0) p_Glb.Vars.p_ErrorNumber = 8200;
                 }
             }
 
@@ -102,12 +105,11 @@ namespace MilaVio
                 p_Glb.DB.Sql_Commit(false);
                 p_Glb.Obrilio.AddJornal(FunId, "قيد رقم " + Kaid_Id.ToString(), 0, 0);
             }
-            else if (Err == 0)
+            else
                 p_Glb.DB.Sql_RollBack(false);
 
             if (p_Glb.Vars.p_ErrorNumber > 0) Err = p_Glb.Vars.p_ErrorNumber;
-            // Raises only when the internal layer set an error number; a denied permission alone
-            // sets only the local Err, so it raises nothing here.
+            // Raises the denied permission or the error number the internal layer set.
             if (!Without_Effict & p_Glb.Vars.p_ErrorNumber != 0) p_Glb.Obrilio.RaiseInternalError(Err, p_Glb.Vars.p_ErrorAccId);
             return Res;
         }

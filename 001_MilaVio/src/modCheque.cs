@@ -33,11 +33,11 @@ namespace MilaVio
                 if (AccId == 0) SQLtxt = "Select Top(1)* from(SELECT T1.CI_AccId,T1.CI_FirstNo AS FirstNo,T1.CI_Count AS Pages,nxt.CI_FirstNo AS Next_FirstNo,nxt.CI_FirstNo-(T1.CI_FirstNo+ T1.CI_Count-1)-1 as Gap,T1.CI_FirstNo+T1.CI_Count as NewChq FROM ECS_Chq_Iss T1 OUTER apply(SELECT TOP 1 T2.CI_AccId,t2.CI_FirstNo,t2.CI_Count + t2.CI_FirstNo - 1 AS T2_CI_LastNo FROM ECS_Chq_Iss T2 WHERE T1.CI_FirstNo>=0 and T2.CI_FirstNo > T1.CI_FirstNo  ORDER BY t2.CI_FirstNo)nxt )as LChq Where Gap >= {0} order by FirstNo";
 
                 DataTable Dt = p_Glb.DB.FillDataTable(string.Format(SQLtxt, Chq_Count, AccId));
-                // Dt.Rows[0] throws when no row matches; a book with no following book has a NULL
-                // Gap and is filtered out.
-                Chq_No = modFunc.FixLong(Dt.Rows[0]["NewChq"]);
-                // If no gap is found, the fallback returns the highest last number, which is the
-                // last issued cheque, not the next free one.
+                // No row matches when no gap fits; a book with no following book has a NULL Gap
+                // and is filtered out.
+                Chq_No = Dt.Rows.Count > 0 ? modFunc.FixLong(Dt.Rows[0]["NewChq"]) : 0;
+                // If no gap is found, the fallback returns the number after the highest last
+                // number, or 1 when no book is issued.
                 if (Chq_No < 1)
                 {
                     if (AccId > 0)
@@ -46,7 +46,7 @@ namespace MilaVio
                         SQLtxt = "SELECT TOP(1)CI_FirstNo + CI_Count - 1 AS LastNum FROM ECS_Chq_Iss ORDER BY LastNum DESC";
 
                     Dt = p_Glb.DB.FillDataTable(string.Format(SQLtxt));
-                    Chq_No = modFunc.FixLong(Dt.Rows[0][0]);
+                    Chq_No = (Dt.Rows.Count > 0 ? modFunc.FixLong(Dt.Rows[0][0]) : 0) + 1;
                 }
             }
             else
@@ -60,8 +60,9 @@ namespace MilaVio
                 // highest one among the book sizes.
                 String SQLtxt = "SELECT MAX(CI_FirstNo) AS FirstChq, CI_Count From ECS_Chq_Iss " + SQL_WHERE + " GROUP BY CI_Count ORDER BY FirstChq DESC";
                 DataTable Dt = p_Glb.DB.FillDataTable(SQLtxt);
-                long LastFChq = modFunc.FixLong(Dt.Rows[0]["FirstChq"]);
-                int Cnt = modFunc.FixInt(Dt.Rows[0]["CI_Count"]);
+                // With no book issued yet, the first number is 1.
+                long LastFChq = Dt.Rows.Count > 0 ? modFunc.FixLong(Dt.Rows[0]["FirstChq"]) : 1;
+                int Cnt = Dt.Rows.Count > 0 ? modFunc.FixInt(Dt.Rows[0]["CI_Count"]) : 0;
 
                 Chq_No = LastFChq + Cnt;
             }
@@ -280,9 +281,9 @@ namespace MilaVio
 
                     for (int i = 0, loopTo = Dt.Rows.Count - 1; i <= loopTo; i++)
                     {
-                        long CU_Id = modFunc.FixLong(Dt.Rows[0]["CU_Id"]);
-                        long First_NO = modFunc.FixLong(Dt.Rows[0]["CU_First_NO"]);
-                        long Last_NO = modFunc.FixLong(Dt.Rows[0]["CU_Last_NO"]);
+                        long CU_Id = modFunc.FixLong(Dt.Rows[i]["CU_Id"]);
+                        long First_NO = modFunc.FixLong(Dt.Rows[i]["CU_First_NO"]);
+                        long Last_NO = modFunc.FixLong(Dt.Rows[i]["CU_Last_NO"]);
                         // Cheque inside the range: 3-8 without 5 becomes 3-4 and 6-8.
                         if (First_NO != Chq_No & Last_NO != Chq_No)
                         {

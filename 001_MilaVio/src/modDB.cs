@@ -24,8 +24,8 @@ namespace MilaVio
             return ds;
         }
         /// <summary>
-        /// A closed connection gives an empty table, and Fill errors are swallowed, so a failed
-        /// query looks like an empty result.
+        /// A closed connection gives an empty table. A failed Fill leaves the DataSet without a
+        /// table, so reading it throws and the caller learns of the failure.
         /// </summary>
         public DataTable FillDataTable(string sql)
         {

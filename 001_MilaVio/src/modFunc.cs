@@ -112,12 +112,12 @@ namespace MilaVio
         }
         internal static long ValLong(object x)
         {
-            // Throws when the double is not an integer string, so "12.5" fails here.
-            return long.Parse(ValDouble(x).ToString());
+            // The fraction is dropped, so "12.5" gives 12.
+            return (long)ValDouble(x);
         }
         internal static int ValInt(object x)
         {
-            return int.Parse(ValDouble(x).ToString());
+            return (int)ValDouble(x);
         }
 
         internal static bool IsDate(object Dt)
@@ -137,9 +137,9 @@ namespace MilaVio
         {
             string ret = FixNull(pt);
             try{
-                // Tests the original pt, not the trimmed value; a null or empty pt throws inside
-                // the try and returns without a trailing backslash.
-                if (pt.Substring(pt.Length-1)!="\\") ret += "\\";
+                // Tests the trimmed value; a null or empty pt throws inside the try and returns
+                // without a trailing backslash.
+                if (ret.Substring(ret.Length-1)!="\\") ret += "\\";
             } catch{}
             return ret;
         }

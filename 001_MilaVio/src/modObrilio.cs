@@ -86,7 +86,7 @@ namespace MilaVio
             {
             }
         }
-        public void Internal_SetSystemValue(string key,string Value)
+        public bool Internal_SetSystemValue(string key,string Value)
         {
             string sql;
             sql = string.Format("Select SV_Value from ECS_System_Values Where SV_Name='{0}'", modFunc.FixNull(key).Replace("'", "''"));
@@ -99,13 +99,15 @@ namespace MilaVio
             else
                 sql = string.Format("INSERT INTO ECS_System_Values(SV_Name, SV_Value)VALUES('{0}', N'{1}')", safeKey,safeValue);
 
+            bool ret = false;
             try
             {
-                p_Glb.DB.ExecuteNonQuery(sql);
+                ret = p_Glb.DB.ExecuteNonQuery(sql);
             }
             catch (Exception)
             {
             }
+            return ret;
         }
         public string Get_Error_Desc(long err_Id,long AccId=0)
         {
@@ -282,7 +284,7 @@ namespace MilaVio
             {
             }
 
-            string[] DTBS = Databases.Split('|');
+            string[] DTBS = Databases.TrimEnd('|').Split('|');
             p_Glb.Vars.p_Dbases_Array = new string[DTBS.Length, 2];
             for (int i = 0; i <= DTBS.Length - 1; i++)
             {

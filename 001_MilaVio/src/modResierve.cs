@@ -137,16 +137,18 @@ namespace MilaVio
                 {
                     int State = p_Glb.Cheque.Internal_Chq_Get_State(AccId, ChqNo);
 
-                    // The cheque state checks only set an error number; the detail row is still
-                    // inserted and the cheque still set to state 7.
+                    // A used, unknown or otherwise held cheque sets an error number, and then the
+                    // cheque is neither recorded with the hold nor set to state 7.
                     if (State == 1) p_Glb.Vars.p_ErrorNumber = 9702;
                     if (State == -1) p_Glb.Vars.p_ErrorNumber = 9700;
                     if (State > 1) p_Glb.Vars.p_ErrorNumber = 9701;
 
+                    if (p_Glb.Vars.p_ErrorNumber == 0)
+                    {
+                        p_Glb.DB.ExecuteNonQuery(string.Format("INSERT INTO ECS_Res_Details(RD_Id,RD_Chq_No,RD_Bank_Id,RD_Branch_Id)VALUES({0},N'{1}',{2},{3})", new object[] { G, ChqNo, BankId, BranchId }));
 
-                    p_Glb.DB.ExecuteNonQuery(string.Format("INSERT INTO ECS_Res_Details(RD_Id,RD_Chq_No,RD_Bank_Id,RD_Branch_Id)VALUES({0},N'{1}',{2},{3})", new object[] { G, ChqNo, BankId, BranchId }));
-
-                    p_Glb.Cheque.Internal_Chq_Set_State(AccId, ChqNo, 7, "حجز صك رقم " + G.ToString());
+                        p_Glb.Cheque.Internal_Chq_Set_State(AccId, ChqNo, 7, "حجز صك رقم " + G.ToString());
+                    }
 
                 }
 

@@ -11,7 +11,7 @@ namespace MilaVio
         public modTransaction(clsGlobal glb) { p_Glb = glb; }
         /// <summary>
         /// Returns the balance given by a stored procedure. When Ignore_Res3 is set, a different
-        /// procedure is used. Any failure returns 0, which looks the same as a true zero balance.
+        /// procedure is used. A failure returns 0 and sets error 8200.
         /// </summary>
         public Int64 Get_Actual_Balance(Int64 AccId, bool IgnoreZero = false, bool Ignore_Res3 = false, Int64 TrId = 0)
         {
@@ -26,11 +26,12 @@ namespace MilaVio
                 DataTable rs = p_Glb.DB.FillDataTable(string.Format(SQLTxt, AccId, TrId));
                 RetVal = modFunc.FixLong(rs.Rows[0][0].ToString());
             }
-            catch { }
+            catch { p_Glb.Vars.p_ErrorNumber = 8200; }
             return RetVal;
         }
         /// <summary>
-        /// All three outputs are reset first, so a query failure leaves them at 0.
+        /// All three outputs are reset first, so a query failure leaves them at 0 and sets error
+        /// 8200.
         /// </summary>
         public void Internal_GetBalanceDetailed(Int64 AccId, ref Int64 BL, ref Int64 FA, ref Int64 Rs, Int64 TrId = 0)
         {
@@ -43,7 +44,7 @@ namespace MilaVio
                 FA = modFunc.FixLong(rs.Rows[0][1]);
                 Rs = modFunc.FixLong(rs.Rows[0][2]);
             }
-            catch { }
+            catch { p_Glb.Vars.p_ErrorNumber = 8200; }
         }
         /// <summary>
         /// Core single-line posting. Every check writes into the shared p_ErrorNumber and later
@@ -257,7 +258,7 @@ namespace MilaVio
                     p_Glb.Vars.p_ErrorNumber = 9700;
                 // Cheque state 7 is accepted as usable, along with 0. States 1, 9 and -1 each have
                 // their own error, and every other state above 1 gives 9701.
-                if (CHK_State > 1 & CHK_State != 7)
+                if (CHK_State > 1 & CHK_State != 7 & CHK_State != 9)
                     p_Glb.Vars.p_ErrorNumber = 9701;
             }
             Int64 Trans_AccAm = Amount;
@@ -311,6 +312,8 @@ namespace MilaVio
                             Amount, ExRate, Trans_AccAm, Balance + Amount, p_Glb.Vars.p_App_Id, WsIdSql, p_Glb.Vars.p_Current_User_Id, User2_Id, p_Glb.Obrilio.internal_GetServerDateTime().ToString("yyyy-MM-dd HH:mm:ss"), 0, LinkTr, Func_Id, ValDate.ToString("yyyy-MM-dd 00:00:00"), Brn);
                     if (p_Glb.DB.ExecuteNonQuery(SQL))
                         RetVal = p_Glb.DB.IDENTITY();
+                    else
+                        p_Glb.Vars.p_ErrorNumber = 8200;
                 }
                 if ((p_Glb.Vars.p_ErrorNumber == 0 && RetVal > 0)&& (ChqNo != 0 | !(string.IsNullOrEmpty(Detail))))
                 {
@@ -649,8 +652,8 @@ namespace MilaVio
         }
         /// <summary>
         /// Reverses a pair. It looks through the posting and the rows linked to it for a different
-        /// id, and deletes that one first. It then deletes whatever link id that deletion returns.
-        /// Returns true only if no error is left.
+        /// id, and deletes that one first. When that succeeded, it then deletes the link id that
+        /// deletion returns. Returns true only if no error is left.
         /// </summary>
         public bool Internal_TransByCode_Delete(Int64 Trans_Id, bool ChkBalance = true, bool IgnoreInternalAcc = false)
         { 
@@ -672,7 +675,7 @@ namespace MilaVio
             
            // A balance check is requested by the caller, so ignoreBalance is its negation.
            Reco = TransDelete_Based(Trans1, !ChkBalance, IgnoreInternalAcc);
-            if (Reco>0)
+            if (Reco>0 & p_Glb.Vars.p_ErrorNumber == 0)
                 TransDelete_Based(Reco, !ChkBalance, IgnoreInternalAcc);
             return p_Glb.Vars.p_ErrorNumber == 0;
         }
@@ -929,7 +932,7 @@ namespace MilaVio
                 // This passes IgnoreReserve true, so it does not re-enter
                 // Internal_Check_Sysyem_Charge_Res. It also makes the balance check ignore
                 // reserved funds.
-                Tr1 = Internal_TransByCode_Add(ChargAccId, AccId, Tr, Amount, ref Tr2, Tr, Desc, null, 0, 0, default(DateTime), 0, false, true, 1600, 0, true);
+                Tr1 = Internal_TransByCode_Add(ChargAccId, AccId, Tr, Amount, ref Tr2, Tr, Desc, null, 0, 0, default(DateTime), 0, false, true, Func, 0, true);
             }
             catch { }
             if (Tr1 > 0 & Tr2 > 0)
@@ -1118,6 +1121,7 @@ namespace MilaVio
                 catch (Exception ax)
                 {
                     string t = ax.Message;
+                    p_Glb.Vars.p_Error_Desc = p_Glb.Obrilio.Get_Error_Desc(8200);
                 }
 
                 objCommand.Dispose();

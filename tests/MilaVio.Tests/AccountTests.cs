@@ -25,12 +25,11 @@ public class AccountTests
         Assert.Equal("", a.Get_Acc_Num(2999, ref name));
         Assert.Equal("", name);
 
-        // Ma_Sc14 = 1 with a nickname: the nickname is the name. Latin_Name is always given the
-        // nickname by the code (MN_LatinName is read and then overwritten).
+        // Ma_Sc14 = 1 with a nickname: the nickname is the name and the Latin name.
         var n = a.Get_Names(2001);
         Assert.Equal(("أبو علي", "أبو علي", "أبو علي"), (n.Name, n.Nickname, n.Latin_Name));
-        n = a.Get_Names(2003); // Ma_Sc14 = 0: the name stays
-        Assert.Equal(("سالم", "سلومة"), (n.Name, n.Nickname));
+        n = a.Get_Names(2003); // Ma_Sc14 = 0: the names stay
+        Assert.Equal(("سالم", "سلومة", "Salem"), (n.Name, n.Nickname, n.Latin_Name));
         n = a.Get_Names(2004); // no names row
         Assert.Equal(("Plain", "", ""), (n.Name, n.Nickname, n.Latin_Name));
         Assert.Throws<InvalidOperationException>(() => a.Get_Names(2999));

@@ -17,6 +17,12 @@ public class HoldTests
         Assert.Equal(7, Live.Num(state));
         Assert.Equal(0, m.Resierve.Add(1999, 100, 1, "own"));
         Assert.Equal(9201, m.System.LastError);
+        // A cheque in no book of the account is neither held with the hold nor set to state 7.
+        long bad = m.Resierve.Add(3050, 100, 2, "no book", 399999);
+        Assert.Equal(9700, m.System.LastError);
+        Assert.Equal(0, Live.Num($"SELECT COUNT(*) FROM ECS_Res_Details WHERE RD_Id = {bad}"));
+        Assert.Equal(0, Live.Num("SELECT COUNT(*) FROM ECS_Chq_State WHERE CS_ChqNo = 399999"));
+        m.Resierve.Delete(bad);
 
         m.Resierve.Delete(3050, h, 2000);
         Assert.Equal(2000, Live.Num($"SELECT HS_Value FROM ECS_History WHERE HS_OldId = {h} AND HS_AccId = 3050 AND HS_FuncType = N'RS3' AND HS_ResReas = 1"));
@@ -81,6 +87,8 @@ public class HoldTests
         Assert.Equal(5, Live.Num(string.Format(st, 3070)));
         Assert.Equal(0, Live.Num(string.Format(st, 3071)));
         Assert.False(m.ISO.UpdateGroupData("0050013070_ab_", 6));   // stops at "ab", keeps what came before
+        Assert.Equal(6, Live.Num(string.Format(st, 3070)));
+        Assert.False(m.ISO.UpdateGroupData("0050013070", 7));      // no '_': no account, nothing changed
         Assert.Equal(6, Live.Num(string.Format(st, 3070)));
     }
 }

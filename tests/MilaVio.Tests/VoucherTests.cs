@@ -44,6 +44,23 @@ public class VoucherTests
     }
 
     [Fact]
+    public void Without_TG5_and_TG6_a_voucher_is_refused_in_the_test_calls_too()
+    {
+        var m = Lib.Open();
+        long id = Live.Kaid(m, (3001, -300), (3002, 300));
+        var n = Lib.Open(User: "nopower");
+        Assert.Equal(9000, Live.Refused(n, () => n.Transaction.Kaid.Kaid_Delete(id)));
+        // The refused delete leaves no transaction open on the connection.
+        Assert.Equal(0, Convert.ToInt32(SystemTests.Glb(n).DB.FillDataTable("SELECT @@TRANCOUNT AS t").Rows[0][0]));
+        Assert.Equal("لا توجد صلاحية لهذه العملية", n.Transaction.Kaid.Test_Delete(id));
+        n.Transaction.Kaid.Clear();
+        n.Transaction.Kaid.Add_Item(3001, -100);
+        n.Transaction.Kaid.Add_Item(3002, 100);
+        Assert.Equal("لا توجد صلاحية لهذه العملية", n.Transaction.Kaid.Test_Add());
+        Assert.Equal(2, Live.Num($"SELECT COUNT(*) FROM ECS_Transaction_Group INNER JOIN ECS_Transaction ON TG_TrId = TR_Id WHERE TG_Id = {id} AND TR_DF < 100"));
+    }
+
+    [Fact]
     public void Kaid_Add_refuses_a_bad_voucher_and_posts_none_of_it()
     {
         var m = Lib.Open();
@@ -89,6 +106,8 @@ public class VoucherTests
         Assert.Equal("300101", TestDb.Scalar("TST_2026", $"SELECT TD_Chq FROM ECS_Transaction_Details INNER JOIN ECS_Transaction_Group ON TG_TrId = TD_Id WHERE TG_Id = {id}"));
         Assert.Equal(1, Live.Num(used));
         Assert.Equal(9702, Live.Refused(m, () => Live.Kaid(m, 0, 300101, (3003, -1000), (3001, 1000))));
+        TestDb.Exec("TST_2026", "INSERT INTO ECS_Chq_State(CS_AccId, CS_ChqNo, CS_State, CS_Date) VALUES (3003, 300105, 9, '2026-06-15')");
+        Assert.Equal(9712, Live.Refused(m, () => Live.Kaid(m, 0, 300105, (3003, -1000), (3001, 1000))));
         Assert.True(m.Transaction.Kaid.Kaid_Delete(id));
         Assert.Equal(0, Live.Num(used));
     }

@@ -63,6 +63,8 @@ INSERT INTO ECS_Master(Ma_AccId, Ma_AcNum, Ma_Ccy, Ma_Name, Ma_ConfAcc, Ma_AccTy
  (3070, '3070', 434, N'Card LYD', 1, 2, 0, 0, 0, 0, 0), (3071, '3071', 840, N'Card USD', 1, 2, 0, 0, 0, 0, 0),
  (3080, '3080', 434, N'Trans', 1, 2, 0, 0, 0, 0, 0), (3014, '3014', 434, N'Deferred 2', 1, 2, 0, 1, 0, 0, 0)
 GO
+INSERT INTO ECS_Master(Ma_AccId, Ma_AcNum, Ma_Ccy, Ma_Name, Ma_ConfAcc, Ma_AccType, Ma_SC01) VALUES (3022, '3022', 434, N'ByCode Cr, never below 0', 1, 2, 1)
+GO
 INSERT INTO ECS_Master_SC(MS_AccId, MA_ISO_Card_Num, MA_ISO_Card_state) VALUES (3070, N'old', 0), (3071, N'old', 0)
 GO
 INSERT INTO ECS_Chq_Iss(CI_AccId, CI_FirstNo, CI_Count) VALUES (3003, 300100, 10), (3050, 305000, 10)
