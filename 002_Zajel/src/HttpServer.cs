@@ -53,39 +53,51 @@ namespace Zajel
 
     public void Handle(IAsyncResult result)
     {
-      if (!isOpen)
+      // Requests are handled one at a time: they share the library, its connection and its parser.
+      lock (zjl)
       {
-        zjl.Open(db,serv);
-        isOpen = true;
+        if (!isOpen)
+        {
+          zjl.Open(db,serv);
+          isOpen = true;
+        }
       }
       var context = ((HttpListener)result.AsyncState).EndGetContext(result);
       var sw = new StreamWriter(context.Response.OutputStream);
       string sRes;
-      if (context.Request.HttpMethod.ToUpper()== "POST")
+      try
       {
-        string json;
-        using (Stream body = context.Request.InputStream)
+        if (context.Request.HttpMethod.ToUpper()== "POST")
         {
-          using (var reader = new System.IO.StreamReader(body, Encoding.UTF8))
+          string json;
+          using (Stream body = context.Request.InputStream)
           {
-            json = reader.ReadToEnd();
+            using (var reader = new System.IO.StreamReader(body, Encoding.UTF8))
+            {
+              json = reader.ReadToEnd();
+            }
+          }
+          System.Console.WriteLine("Requst in");
+          if(json.ToLower().Replace("\n","").Replace("\"", "")=="ping")
+          {
+            sRes = "\"pong\"";
+          }
+          else{
+            lock (zjl) sRes = zjl.Send(json);
           }
         }
-        System.Console.WriteLine("Requst in");
-        if(json.ToLower().Replace("\n","").Replace("\"", "")=="ping")
+        else
         {
-          sRes = "\"pong\"";
-        }
-        else{
-          sRes = zjl.Send(json);
+          sRes = "<html><head><meta charset=\"utf-8\"></head><body><br><br><br><h1 style=\"text-align: center;\"><img src=\"https://logo.example/images/logo.png\" alt=\"logo\" width=128 height=162 </h1><h1 style=\"text-align: center;\">الشركة<br>Example Co.<strong></h1><h2 style=\"text-align: center;font-family:verdana;font-size:15px \">#APP#</h2></body></html>";
+          string appName = string.Format("Zajel Rest API {0}", modFunc.Version());
+          sRes = sRes.Replace("#APP#", appName);
+
         }
       }
-      else
+      catch (Exception ex)
       {
-        sRes = "<html><head><meta charset=\"utf-8\"></head><body><br><br><br><h1 style=\"text-align: center;\"><img src=\"https://logo.example/images/logo.png\" alt=\"logo\" width=128 height=162 </h1><h1 style=\"text-align: center;\">الشركة<br>Example Co.<strong></h1><h2 style=\"text-align: center;font-family:verdana;font-size:15px \">#APP#</h2></body></html>";
-        string appName = string.Format("Zajel Rest API {0}", modFunc.Version());
-        sRes = sRes.Replace("#APP#", appName);
-
+        // The request still gets an answer, and the server goes on.
+        sRes = modFunc.FinalResult(modFunc.Set_Json_Error(150, ex.Message), false);
       }
       sw.Write(sRes);
       sw.Close();

@@ -50,7 +50,7 @@ namespace Zajel
 
         int p = 0;
         p_count = 0;
-        string[] v = new string[100];
+        string[] v = new string[txt.Split(',').Length];
         bool isspace = false;
         string tmp = "";
 

@@ -54,7 +54,8 @@ namespace Zajel
                     RMT_State = modFunc.FixVal(Obrilio.System.SystemValue_Get("RMT_RemoteActive"));
                     EOD_State = modFunc.FixVal(Obrilio.System.SystemValue_Get("Mode_EOD_State"));
                 }
-                isOpen = true;
+                isOpen = OpenedData;
+                if (!isOpen) r = modFunc.Set_Json_Error(141, p_Glb.SysErrorLst[141]);
             }
             catch (Exception ) {
                 r = modFunc.Set_Json_Error(141, p_Glb.SysErrorLst[141]);
@@ -269,6 +270,10 @@ namespace Zajel
                     {
                         AddJ = modFunc.Set_Json_Error(ord.Error, ord.Error_Desc);
                     }
+                }
+                else if (r != "ping" && !openCmd)
+                {
+                    AddJ = modFunc.Set_Json_Error(141, p_Glb.SysErrorLst[141]);
                 }
             }
 

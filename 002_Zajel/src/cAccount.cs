@@ -115,6 +115,9 @@ namespace Zajel
                 }
                 catch (Exception)
                 {
+                    reVal.acc_id = 0;
+                    reVal.ErrNum = 150;
+                    reVal.ErrDesc = p_Glb.SysErrorLst[150];
                 }
 
             }
@@ -415,8 +418,8 @@ namespace Zajel
                 }
                 else
                 {
-                    Act.Obrilio.ISO.UpdateGroupData(AccList, State);
-                    reVal = modFunc.errTag;
+                    if (Act.Obrilio.ISO.UpdateGroupData(AccList, State)) reVal = modFunc.errTag;
+                    else reVal = modFunc.Set_Json_Error(200, p_Glb.SysErrorLst[200]);
 
                 }
             }

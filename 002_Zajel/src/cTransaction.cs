@@ -57,7 +57,7 @@ namespace Zajel
           string Ac = "acc_num_" + i.ToString().Trim();
           if (modFunc.FixNull(jsn.GetValue(Ac)) != "")
           {
-            gpn = modFunc.FixVal(jsn.GetValue("group_" + cn.ToString()));
+            gpn = Math.Max(gpn, modFunc.FixVal(jsn.GetValue("group_" + cn.ToString())));
             cn++;
           }
         }
@@ -137,6 +137,7 @@ namespace Zajel
                   nRet = 0;
                   nErr = 200;
                   sErrDesc = p_Glb.SysErrorLst[200];
+                  break;
                 }
               }
             }
@@ -205,7 +206,7 @@ namespace Zajel
     private string GetAccNum_Sys(Active Act, string AccNum)
     {
       string sRet = AccNum.Trim();
-      if (sRet.Substring(0, 1) + sRet.Substring(sRet.Length - 1, 1) == "%%")
+      if (sRet.StartsWith("%") && sRet.EndsWith("%"))
       {
         sRet = "";
         switch (AccNum.ToUpper().Trim())
@@ -251,6 +252,7 @@ namespace Zajel
           {    //already back
             nErr = 195;
             sErrDesc = p_Glb.SysErrorLst[195];
+            Act.Obrilio.Data.RollBack();
           }
           else
           {
@@ -345,7 +347,7 @@ namespace Zajel
       }
       else
       {
-        nErr = 196;
+        nErr = 198;
         sErrDesc = p_Glb.SysErrorLst[198];
       }
       if (nErr != 0)

@@ -73,6 +73,9 @@ public class SendTests
         var j = Zj.P(clsSecBase64.ReSec(a));
         Assert.Equal(152, j["error"]);
         Assert.Equal("ZTS_2026", j["db"]);
+        string many = "";
+        for (int i = 0; i < 120; i++) many += $", \"f{i}\": \"{i}\"";
+        Assert.Equal(152, Zj.P(z.Send("{\"cmd\": \"no_such\"" + many + ", \"tag\": \"" + Zj.Tag() + "\"}"))["error"]);
         // #^#: a tag for another branch gives 161, which only a parsed request reaches.
         a = z.Send(clsSecBase64.Sec5000("{\"cmd\": \"account_info\", \"tag\": \"" + Zj.Tag(To: 6) + "\"}"));
         Assert.StartsWith("#^#", a);
@@ -190,6 +193,7 @@ public class AccountCommandTests
         Assert.Equal(0, Zj.J(G.Account.update_iso_group(act, "001005000000001003_001005000000001002_", 1))["error"]);
         Assert.Equal(2, Convert.ToInt32(TestDb.Scalar("ZTS_2026", "SELECT COUNT(*) FROM ECS_Master_SC WHERE MA_ISO_Card_state = 1")));
         Assert.Equal(190, Zj.J(G.Account.update_iso_group(act, "", 1))["error"]);
+        Assert.Equal(200, Zj.J(G.Account.update_iso_group(act, "001005000000001003", 0))["error"]);   // no '_': no account
     }
 
     [Fact]
@@ -253,6 +257,12 @@ public class TransactionCommandTests
         // TG_token and RMT_Res_Kaid are written through Data: refused without the advance password.
         Assert.Equal(DBNull.Value, TestDb.Scalar("ZTS_2026", $"SELECT MAX(TG_token) FROM ECS_Transaction_Group WHERE TG_Id = {k[0]}"));
         Assert.Equal(0, Convert.ToInt32(TestDb.Scalar("ZTS_2026", "SELECT COUNT(*) FROM RMT_Res_Kaid WHERE token = N'tok-9'")));
+
+        // Group 2 listed before group 1: both groups are posted.
+        j = Zj.J(G.Transaction.Add_Kaid(act, Kaid(", \"acc_num_1\": \"%IN%\", \"amount_1\": \"-70\", \"group_1\": \"2\", \"acc_num_2\": \"2001\", \"amount_2\": \"70\", \"group_2\": \"2\"" +
+            ", \"acc_num_3\": \"%IN%\", \"amount_3\": \"-60\", \"group_3\": \"1\", \"acc_num_4\": \"2001\", \"amount_4\": \"60\", \"group_4\": \"1\"")));
+        Assert.Equal(2, ((string)j["kaid_list"]).Split('|').Length);
+        Assert.Equal(2, Convert.ToInt32(TestDb.Scalar("ZTS_2026", "SELECT COUNT(*) FROM ECS_Transaction WHERE TR_AccId = 2001 AND TR_Amount IN (60, 70)")));
     }
 
     [Fact]
@@ -297,7 +307,7 @@ public class TransactionCommandTests
         foreach (int test in new[] { 1, 0 })
         {
             var j = Zj.J(G.Transaction.DeleteKaid(act, "tok-del", test));
-            Assert.Equal(196, j["error"]);
+            Assert.Equal(198, j["error"]);
             Assert.Equal(G.SysErrorLst[198], j["error_desc"]);
         }
         Assert.Equal(2L, TestDb.Scalar("ZTS_2026", "SELECT TG_TrId FROM ECS_Transaction_Group WHERE TG_Id = 900"));

@@ -44,10 +44,13 @@ public class ProgramTests
         {
             Assert.Contains("Zajel Rest API", Call(port));
             Assert.Equal("\"pong\"", Call(port, "ping"));
+            // The refused licence leaves the library closed: the ping command tries to open it
+            // again and fails, and a command is answered 141 without running.
+            Assert.Equal("\"result\" = \"no_ping\"", Call(port, "{\"cmd\": \"ping\"}"));
             string r = Call(port, "{\"cmd\": \"account_info\", \"acc_num\": \"1002\"}");
-            Assert.Contains("\"error\" : 140", r);
+            Assert.Contains("\"error\" : 141", r);
             Assert.Contains("\"db\" : \"ZTS_2026\"", r);
-            Assert.Contains("\"error\" : 140", Call(port, "{}"));
+            Assert.Contains("\"error\" : 141", Call(port, "{\"cmd\": \"open\"}"));
         }
         catch (Exception e) { throw new Exception(p.HasExited ? p.StandardError.ReadToEnd() : e.ToString(), e); }
         finally { if (!p.HasExited) p.Kill(); }
