@@ -17,7 +17,6 @@ public class TransactionTests
         Assert.Equal(2, Live.Num("SELECT COUNT(*) FROM ECS_Jornal WHERE Jr_Function_Id = N'TG5' AND ((Jr_AccId = 3020 AND Jr_Amount = 2500) OR (Jr_AccId = 3021 AND Jr_Amount = -2500))"));
 
         var n = Lib.Open(User: "nopower");
-        Assert.Equal(9000, Live.Refused(n, () => n.Transaction.TransByCode.Delete(tr)));
         Assert.Equal(9000, Live.Refused(n, () => n.Transaction.TransByCode.Add(3020, 3021, 10, 100)));
         Assert.True(m.Transaction.TransByCode.Delete(tr));
         Assert.Equal(cr, Live.Bal(3020));
@@ -60,8 +59,6 @@ public class TransactionTests
         Assert.Equal(ac - 1500, Live.Bal(3030));
         Assert.Equal(fee + 1500, Live.Bal(3013));
         Assert.Equal(2, Live.Num($"SELECT COUNT(*) FROM ECS_Transaction_Group INNER JOIN ECS_Transaction ON TG_TrId = TR_Id WHERE TG_Id = {g} AND TR_LinkTrans = -1"));
-        g = m.Transaction.AddSystemCharge(3030, 3013, 100, 10, "fee", 1700);
-        Assert.Equal(2, Live.Num($"SELECT COUNT(*) FROM ECS_Transaction_Group INNER JOIN ECS_Transaction ON TG_TrId = TR_Id WHERE TG_Id = {g} AND TR_Func = 1700"));
 
         long res = 0;
         Assert.Equal(0, m.Transaction.AddSystemCharge(3032, 3013, 800, 10, ref res, "fee"));

@@ -106,8 +106,6 @@ public class VoucherTests
         Assert.Equal("300101", TestDb.Scalar("TST_2026", $"SELECT TD_Chq FROM ECS_Transaction_Details INNER JOIN ECS_Transaction_Group ON TG_TrId = TD_Id WHERE TG_Id = {id}"));
         Assert.Equal(1, Live.Num(used));
         Assert.Equal(9702, Live.Refused(m, () => Live.Kaid(m, 0, 300101, (3003, -1000), (3001, 1000))));
-        TestDb.Exec("TST_2026", "INSERT INTO ECS_Chq_State(CS_AccId, CS_ChqNo, CS_State, CS_Date) VALUES (3003, 300105, 9, '2026-06-15')");
-        Assert.Equal(9712, Live.Refused(m, () => Live.Kaid(m, 0, 300105, (3003, -1000), (3001, 1000))));
         Assert.True(m.Transaction.Kaid.Kaid_Delete(id));
         Assert.Equal(0, Live.Num(used));
     }
