@@ -3,6 +3,6 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 bash stubs/start-sqlserver.sh
-dotnet build 002_Zajel/Zajel.csproj -nologo -v q
+dotnet build Zajel/Zajel.csproj -nologo -v q
 export MONO_IOMAP=all Temp=/tmp
-exec mono 002_Zajel/bin/Debug/net48/Zajel.exe port="${1:-8080}" db=MZN_# server="${ZAJEL_SQL_SERVER:-127.0.0.1}"
+exec mono Zajel/bin/Debug/net48/Zajel.exe port="${1:-8080}" db=MZN_# server="${ZAJEL_SQL_SERVER:-127.0.0.1}"

@@ -2,7 +2,7 @@
 # Stand-in for Microsoft SQL Server, used only to run this project here (SQL Server cannot be had on
 # this machine). Starts PostgreSQL 15 (data in /tmp/milavio-pg, 127.0.0.1:5433, trust auth), builds
 # and starts the TDS stand-in (stubs/SqlServer) on 127.0.0.1:1433 when nothing listens there yet,
-# then creates MZN_2026 / MZN_HS / MZN_SG from 001_MilaVio/sql when they are missing.
+# then creates MZN_2026 / MZN_HS / MZN_SG from MilaVio/sql when they are missing.
 # Idempotent; callable from any directory. A running stand-in is kept: to run a changed build,
 # stop it first (kill "$(cat /tmp/milavio-sqlserver.pid)").
 set -euo pipefail
@@ -48,7 +48,7 @@ fi
 
 # 3. The project's databases, each from its script; skipped when present or when the script is not there
 make_db() {
-  local db=$1 file="$ROOT/001_MilaVio/sql/$2"
+  local db=$1 file="$ROOT/MilaVio/sql/$2"
   [ -f "$file" ] || return 0
   [ -n "$(psql_q -d milavio -c "select 1 from public.sysdatabases where name='$db'")" ] && return 0
   dotnet "$DLL" --script "$db" "$file"

@@ -1,6 +1,6 @@
 // Test helper shared by both test projects: makes a set of test databases on the SQL Server
 // stand-in (stubs/SqlServer, started by stubs/start-sqlserver.sh) from the schema in
-// 001_MilaVio/sql and the project's data.sql, and opens MilaVio behind the licence.
+// MilaVio/sql and the project's data.sql, and opens MilaVio behind the licence.
 using System;
 using System.Data;
 using System.Data.SqlClient;
@@ -34,7 +34,7 @@ static class TestDb
         lock (Gate)
         {
             if (Made == Prefix) return;
-            string sql = Path.Combine(Root, "001_MilaVio", "sql");
+            string sql = Path.Combine(Root, "MilaVio", "sql");
             string[,] dbs = { { "_2025", "yearly.sql" }, { "_2026", "yearly.sql" }, { "_HS", "history.sql" }, { "_SG", "signature.sql" } };
             for (int i = 0; i < dbs.GetLength(0); i++)
             {
