@@ -4,7 +4,7 @@ using System.IO;
 using Xunit;
 using MilaVio;
 
-/// <summary>L4-L9: account lookups, statement, balances, notes, signatures and IBAN (accounts 2000-2999 of data.sql).</summary>
+/// <summary>Account lookups, statement, balances, notes, signatures and IBAN (accounts 2000-2999 of data.sql).</summary>
 public class AccountTests
 {
     static long Col(DataRow r, int i) => Convert.ToInt64(r[i]);

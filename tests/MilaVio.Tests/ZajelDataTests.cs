@@ -4,7 +4,7 @@ using System.Linq;
 using Xunit;
 using MilaVio;
 
-/// <summary>L10: Account.Zajel, the customer data that Zajel reads and writes (accounts 2001, 2002, 2010-2012).</summary>
+/// <summary>Account.Zajel: the customer data that Zajel reads and writes (accounts 2001, 2002, 2010-2012).</summary>
 public class ZajelDataTests
 {
     static string Sc(string Col, long AccId) =>

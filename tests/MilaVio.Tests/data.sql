@@ -1,5 +1,4 @@
 -- Test data for MilaVio.Tests, run in TST_2026 after tests/base.sql.
--- L1-L10 -------------------------------------------------------------------------------------
 -- Accounts 2000-2999: lookups, statement (with the history database), balances, notes,
 -- signatures, IBAN and the Zajel customer data. 2001 is read only; 2010-2012 are changed by the
 -- Zajel tests. 2002 is 2001's USD account (same number, same customer).
@@ -47,7 +46,7 @@ GO
 INSERT INTO ECS_Res_Balance(RB_AccId, RB_Date, RB_ResReas, RB_Amount, RB_Desc) VALUES (2001, '2026-06-01', 1, 15000, N'Hold 1'), (2001, '2026-06-12', 2, 5000, N'Hold 2')
 GO
 INSERT INTO TST_SG.dbo.ECS_Signature(SG_AccId, SG_Active, SG_Image1) VALUES (2001, 0, 0x00), (2001, 1, 0x89504E470D0A1A0A0000000D49484452), (2003, 0, 0x0102)
--- L11-L24 (accounts 3000-3999)
+-- Accounts 3000-3999: vouchers, transfers, fees, holds and the other postings.
 INSERT INTO ECS_Master(Ma_AccId, Ma_AcNum, Ma_Ccy, Ma_Name, Ma_ConfAcc, Ma_AccType, Ma_AcState, Ma_SC02, Ma_SC06, Ma_SC07, Ma_SC25) VALUES
  (3001, '3001', 434, N'Cash', 1, 1, 0, 0, 0, 0, 0), (3002, '3002', 434, N'Kaid', 1, 2, 0, 0, 0, 0, 0),
  (3003, '3003', 434, N'Cheque', 1, 2, 0, 0, 0, 0, 0), (3004, '3004', 434, N'Closed', 1, 2, 1, 0, 0, 0, 0),
