@@ -142,7 +142,7 @@ namespace MilaVio
         }
         public string Get_Id(Int64 Acc_Id, bool Create_New = false)
         {
-            p_Glb.Add_Sys_Log("Set_AtGet_Zajel_Idtrib", Acc_Id, Create_New);
+            p_Glb.Add_Sys_Log("Get_Id", Acc_Id, Create_New);
             string str_Id = "";
             string SQ;
             SQ = "Select MA_Zajel_Id FROM ECS_Master_SC WHERE MS_AccId=" + Acc_Id;
@@ -234,13 +234,12 @@ namespace MilaVio
             p_Glb.Add_Sys_Log("GetLast_Trans",AccId,Flag,Count,Tr);
             // Count SHOULD BE <=50
             if (Count > 50) Count = 50;
-            int I =0;
-            // Count should be <=50;
+            int Cnt =0;
             string Filter = "and TR_Amount<>0";
             if (Flag== 1) Filter= "and TR_Amount>0";
             if (Flag == -1) Filter = "and TR_Amount<0";
             if (Tr > 0) Filter = Filter + " and Tr_Code=" + Tr.ToString();
-            string[,] DataView = new string[50,6];
+            string[,] TransRows = new string[50,6];
             int DecNum = 1;
             for (int i = p_Glb.Vars.p_Dbases_Array.Length / 2 - 1; i >= 1; i += -1)
             {
@@ -254,18 +253,18 @@ namespace MilaVio
                     {
                         if (modFunc.IsDate(Table.Rows[j][0]))
                         {
-                            DataView[I, 0] = modFunc.FixDate(Table.Rows[j][0]).ToString("yyyy/MM/dd");
+                            TransRows[Cnt, 0] = modFunc.FixDate(Table.Rows[j][0]).ToString("yyyy/MM/dd");
                         }
-                        else DataView[I, 0] = "";
-                        DataView[I, 1] = modFunc.FixNull(Table.Rows[j][1]);
-                        DataView[I, 2] = modFunc.FixNull(Table.Rows[j][2]);
-                        DataView[I, 3] = modFunc.FixNull(Table.Rows[j][3]);
-                        DataView[I, 4] = modFunc.FixNull(Table.Rows[j][4]);
-                        if (modFunc.FixInt(DataView[I, 2]) != 0) DecNum = modFunc.FixInt(DataView[I, 2]);
-                        I += 1;
-                        if (I >= Count) break;
+                        else TransRows[Cnt, 0] = "";
+                        TransRows[Cnt, 1] = modFunc.FixNull(Table.Rows[j][1]);
+                        TransRows[Cnt, 2] = modFunc.FixNull(Table.Rows[j][2]);
+                        TransRows[Cnt, 3] = modFunc.FixNull(Table.Rows[j][3]);
+                        TransRows[Cnt, 4] = modFunc.FixNull(Table.Rows[j][4]);
+                        if (modFunc.FixInt(TransRows[Cnt, 2]) != 0) DecNum = modFunc.FixInt(TransRows[Cnt, 2]);
+                        Cnt += 1;
+                        if (Cnt >= Count) break;
                     }
-                    if (I >= Count) break;
+                    if (Cnt >= Count) break;
                 }
             }
             double Deno = Math.Pow(10 , DecNum );
@@ -275,12 +274,12 @@ namespace MilaVio
             int CC = 1;
             for (int i = 0; i < 50; i ++)
             {
-                if (!String.IsNullOrEmpty(DataView[i,0]))
+                if (!String.IsNullOrEmpty(TransRows[i,0]))
                 {
-                    Int64 AC = modFunc.FixLong(DataView[i, 1]);
+                    Int64 AC = modFunc.FixLong(TransRows[i, 1]);
                     string Sign = "+";
                     if (AC < 0) Sign = "-";
-                    Ret = DataView[i, 0] + "^" + modFunc.Format(FMT, modFunc.FixNull(Math.Abs(AC) / Deno), 1) + "^" + Sign + "^" + DataView[i, 3] + "^" + DataView[i,4] + "|" + Ret;
+                    Ret = TransRows[i, 0] + "^" + modFunc.Format(FMT, modFunc.FixNull(Math.Abs(AC) / Deno), 1) + "^" + Sign + "^" + TransRows[i, 3] + "^" + TransRows[i,4] + "|" + Ret;
                     CC += 1;
                 }
                 if (CC > Count) break;

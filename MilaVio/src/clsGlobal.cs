@@ -15,7 +15,7 @@ namespace MilaVio
         internal modClearance Clearance;
         internal modCheque Cheque;
         internal modResierve Resierve;
-        internal modStndingOrder StndingOrder;
+        internal modStandingOrder StandingOrder;
         internal modTransaction Transaction;
         internal modUsers Users;
         internal modObrilio Obrilio;
@@ -33,7 +33,7 @@ namespace MilaVio
             Clearance = new modClearance(this);
             Cheque = new modCheque(this);
             Resierve = new modResierve(this);
-            StndingOrder = new modStndingOrder(this);
+            StandingOrder = new modStandingOrder(this);
             Transaction = new modTransaction(this);
             Users = new modUsers(this);
             Obrilio = new modObrilio(this);

@@ -173,22 +173,22 @@ namespace MilaVio
         public bool UpdateGroupData(string AccList ,int State)//تحديث حالة بطاقات الخصم المباشر للمستخدم لدى الشركة
         {
             bool x = true;
-            string[] Ddta = AccList.Split('_');
-            string Accsq = "";
-            string temNum;
+            string[] Items = AccList.Split('_');
+            string AccCond = "";
+            string AccNum;
             int tmInt1;
             int tmInt2;
 
-            for (int i = 0; i < Ddta.Length-1; i++)
+            for (int i = 0; i < Items.Length-1; i++)
             {
                 try
                 {
-                    tmInt1 = Convert.ToInt32(Ddta[i].Substring(0, 3));
-                    tmInt2 = Convert.ToInt32(Ddta[i].Substring(3, 3));
+                    tmInt1 = Convert.ToInt32(Items[i].Substring(0, 3));
+                    tmInt2 = Convert.ToInt32(Items[i].Substring(3, 3));
                     // Only the text from the seventh character onward becomes the account number,
                     // read as a number so leading zeros are dropped.
-                    temNum = modFunc.FixLong(Ddta[i].Substring(6)).ToString();
-                    Accsq += string.Format("(DORDANOR_Master.Ma_AcNum = '{0}') OR ", temNum);
+                    AccNum = modFunc.FixLong(Items[i].Substring(6)).ToString();
+                    AccCond += string.Format("(DORDANOR_Master.Ma_AcNum = '{0}') OR ", AccNum);
                 }
                 catch (Exception)
                 {
@@ -200,11 +200,11 @@ namespace MilaVio
                 
             }
 
-            if (Accsq != "")
-            { Accsq = "(" + Accsq.Substring(0, Accsq.Length - 3) + ")";}
+            if (AccCond != "")
+            { AccCond = "(" + AccCond.Substring(0, AccCond.Length - 3) + ")";}
             // Only accounts in currency 434 are changed. A list that gives no account leaves the
             // statement incomplete, so it fails and false is returned.
-            string SQL = "UPDATE DORDANOR_Master_SC SET MA_ISO_Card_state = " + State.ToString() + " FROM DORDANOR_Master_SC INNER JOIN DORDANOR_Master ON DORDANOR_Master_SC.MS_AccId = DORDANOR_Master.Ma_AccId WHERE(DORDANOR_Master.Ma_Ccy = 434) AND " + Accsq;
+            string SQL = "UPDATE DORDANOR_Master_SC SET MA_ISO_Card_state = " + State.ToString() + " FROM DORDANOR_Master_SC INNER JOIN DORDANOR_Master ON DORDANOR_Master_SC.MS_AccId = DORDANOR_Master.Ma_AccId WHERE(DORDANOR_Master.Ma_Ccy = 434) AND " + AccCond;
             if (!p_Glb.DB.ExecuteNonQuery(SQL)) x = false;
 
             return x;

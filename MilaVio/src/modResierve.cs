@@ -14,7 +14,7 @@ namespace MilaVio
 
         public bool InternalReserveDelete(long AccId, long RB_Id, long Amount = 0)
         {
-            bool G = false;
+            bool ret = false;
 
             DateTime ResDate = new DateTime();
             int ResReas = 0;
@@ -28,11 +28,11 @@ namespace MilaVio
             string Sql = "";
             Sql = string.Format("select RB_Date, RB_ResReas, RB_Amount, RB_Desc from ECS_Res_Balance Where RB_AccId={0} and RB_Id={1}", AccId, RB_Id);
             var Dt = p_Glb.DB.FillDataTable(Sql);
-            bool Blok = false;
+            bool Found = false;
 
             if (Dt.Rows.Count > 0)
             {
-                Blok = true;
+                Found = true;
                 DateTime TMP_Date = new DateTime();
                 if (!(Dt.Rows[0]["RB_Date"] == DBNull.Value))
                     TMP_Date = modFunc.FixDate(Dt.Rows[0]["RB_Date"]);
@@ -45,9 +45,9 @@ namespace MilaVio
                 ResReas = modFunc.FixInt(Dt.Rows[0]["RB_ResReas"]);
                 ResAmount = modFunc.FixLong(Dt.Rows[0]["RB_Amount"]);
                 ResDesc = modFunc.FixNull(Dt.Rows[0]["RB_Desc"]);
-                // G reports only whether the balance row delete succeeded; the detail delete
+                // ret reports only whether the balance row delete succeeded; the detail delete
                 // result is ignored.
-                G = p_Glb.DB.ExecuteNonQuery(string.Format("Delete from ECS_Res_Balance Where RB_AccId={0} and RB_Id={1}", AccId, RB_Id));
+                ret = p_Glb.DB.ExecuteNonQuery(string.Format("Delete from ECS_Res_Balance Where RB_AccId={0} and RB_Id={1}", AccId, RB_Id));
 
             }
 
@@ -58,7 +58,7 @@ namespace MilaVio
             Dt = p_Glb.DB.FillDataTable(Sql);
             if (Dt.Rows.Count > 0)
             {
-                Blok = true;
+                Found = true;
                 Chq_No = modFunc.FixLong(Dt.Rows[0]["RD_Chq_No"]);
                 Chq_Bank = modFunc.FixInt(Dt.Rows[0]["RD_Bank_Id"]);
                 Chq_Branch = modFunc.FixInt(Dt.Rows[0]["RD_Branch_Id"]);
@@ -70,9 +70,9 @@ namespace MilaVio
             }
 
 
-            // Blok is set when either the balance row or the cheque detail row was found, so a
+            // Found is set when either the balance row or the cheque detail row was found, so a
             // history row is written even if only one of the two tables held the hold.
-            if (Blok == true)
+            if (Found == true)
             {
                 Sql = "INSERT INTO ECS_History(HS_AccId,HS_FuncType,HS_Change_Date,HS_OldId,HS_Date,HS_UserId,HS_Value,HS_ResReas,HS_Desc,HS_ChqNo,HS_Bank_Id,HS_Branch_Id)";
                 Sql += " VALUES({0},N'{1}',CONVERT(DATETIME, '{2} 00:00:00', 102),{3},CONVERT(DATETIME, '{4} 00:00:00', 102),{5},{6},{7},N'{8}',N'{9}',{10},{11})";
@@ -84,11 +84,11 @@ namespace MilaVio
                 Amount, ResReas, (ResDesc ?? "").Replace("'", "''"), Chq_No, Chq_Bank, Chq_Branch}));
 
             }
-            return G;
+            return ret;
         }
         public bool InternalReserveDelete(long RB_Id, int ResReas = 0)
         {
-            bool G = false;
+            bool ret = false;
             string Sql = string.Format("SELECT RB_AccId FROM ECS_Res_Balance WHERE(RB_Id = {0})", RB_Id);
             // A nonzero ResReas narrows the lookup so only a hold with that reason is deleted;
             // zero matches any reason.
@@ -98,16 +98,16 @@ namespace MilaVio
             if (Dt.Rows.Count > 0)
             {
                 long AccId = modFunc.ValLong(Dt.Rows[0][0]);
-                G = InternalReserveDelete(AccId, RB_Id);
+                ret = InternalReserveDelete(AccId, RB_Id);
             }
 
-            return G;
+            return ret;
         }
 
         public long InternalReserveAdd(long AccId, long Amount, int Reason, string Desc, long ChqNo = 0, int BankId = 0, int BranchId = 0, bool AddUserID = false, DateTime EndDate = new DateTime())
         {
             p_Glb.Error_Clear();
-            long G = 0;
+            long RB_Id = 0;
             // An account cannot place a hold on the current user's own account; error 9201 skips
             // the insert and 0 is returned.
             if (p_Glb.Vars.p_Current_User_AccId == AccId)
@@ -131,8 +131,8 @@ namespace MilaVio
                 // EndDate is always passed as the last argument but only the end-dated statement
                 // has a slot for it.
                 p_Glb.DB.ExecuteNonQuery(string.Format(Sql, new object[] { p_Glb.Vars.p_Business_Date.ToString("yyyy-MM-dd"), AccId, Reason, Amount, (Desc ?? "").Replace("'", "''"),AddUser, FlagEnd, EndDate.ToString("yyyy-MM-dd") }));
-                // G is the new RB_Id and links the detail row and the cheque note to this hold.
-                G = p_Glb.DB.IDENTITY();
+                // The new hold's id links the detail row and the cheque note to it.
+                RB_Id = p_Glb.DB.IDENTITY();
                 if (ChqNo > 0)
                 {
                     int State = p_Glb.Cheque.Internal_Chq_Get_State(AccId, ChqNo);
@@ -145,15 +145,15 @@ namespace MilaVio
 
                     if (p_Glb.Vars.p_ErrorNumber == 0)
                     {
-                        p_Glb.DB.ExecuteNonQuery(string.Format("INSERT INTO ECS_Res_Details(RD_Id,RD_Chq_No,RD_Bank_Id,RD_Branch_Id)VALUES({0},N'{1}',{2},{3})", new object[] { G, ChqNo, BankId, BranchId }));
+                        p_Glb.DB.ExecuteNonQuery(string.Format("INSERT INTO ECS_Res_Details(RD_Id,RD_Chq_No,RD_Bank_Id,RD_Branch_Id)VALUES({0},N'{1}',{2},{3})", new object[] { RB_Id, ChqNo, BankId, BranchId }));
 
-                        p_Glb.Cheque.Internal_Chq_Set_State(AccId, ChqNo, 7, "حجز صك رقم " + G.ToString());
+                        p_Glb.Cheque.Internal_Chq_Set_State(AccId, ChqNo, 7, "حجز صك رقم " + RB_Id.ToString());
                     }
 
                 }
 
             }
-            return G;
+            return RB_Id;
         }
     }
 }

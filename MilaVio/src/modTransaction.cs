@@ -179,12 +179,12 @@ namespace MilaVio
             {
                 long BL = 0;
                 long FA = 0;
-                Int64 Rs_Two = 0;
+                Int64 Reserved = 0;
                 // The detailed balance query, which includes facility and reserved amounts, runs
                 // only when the movement goes against the account's allowed direction. Otherwise
-                // the stored credit plus debit total is used, and FA and Rs_Two stay 0.
+                // the stored credit plus debit total is used, and FA and Reserved stay 0.
                 if (FrmUsrVal * BaseCr_Dr == -1)
-                    Internal_GetBalanceDetailed(AccId, ref BL, ref FA, ref Rs_Two, TransCode);
+                    Internal_GetBalanceDetailed(AccId, ref BL, ref FA, ref Reserved, TransCode);
                 else
                     BL = Balance;
                 // FrmUsrVal -1 marks an account meant to stay at or below zero. For it a debit
@@ -197,7 +197,7 @@ namespace MilaVio
                     if (IgnoreReserve)
                         Differ = BL + FA;
                     else
-                        Differ = (BL + FA) - Rs_Two;
+                        Differ = (BL + FA) - Reserved;
                     if (BaseCr_Dr == -1)
                         BalanceSufficient = true;
                     else
@@ -208,7 +208,7 @@ namespace MilaVio
                     if (IgnoreReserve)
                         Differ = BL + FA;
                     else
-                        Differ = (BL + FA) - Rs_Two;
+                        Differ = (BL + FA) - Reserved;
                     if (BaseCr_Dr == 1)
                         BalanceSufficient = true;
                     else
@@ -333,8 +333,8 @@ namespace MilaVio
                             Int64 Rsid = modFunc.FixLong(Rs_Temp.Rows[0]["RB_Id"]);
                             p_Glb.Resierve.InternalReserveDelete(AccId, Rsid);
                         }
-                        Int64 ss = p_Glb.Cheque.Internal_Chq_Set_To_Use(AccId, ChqNo);
-                        if (ss != 0) p_Glb.Vars.p_ErrorNumber = ss;
+                        Int64 ChqErr = p_Glb.Cheque.Internal_Chq_Set_To_Use(AccId, ChqNo);
+                        if (ChqErr != 0) p_Glb.Vars.p_ErrorNumber = ChqErr;
                     }
                 }
                 if (p_Glb.Vars.p_ErrorNumber == 0)
@@ -481,7 +481,7 @@ namespace MilaVio
                 {
                     try
                     {
-                        p_Glb.StndingOrder.Run_Loans_standingOrdera(new clsStructer.RunOrder() { AccId = CrdAccId, TransCode = Trans_C_Code, ValDate = ValDate, AcState = ACC.Ac_State, Amount = Amount });
+                        p_Glb.StandingOrder.Run_Loans_StandingOrder(new clsStructer.RunOrder() { AccId = CrdAccId, TransCode = Trans_C_Code, ValDate = ValDate, AcState = ACC.Ac_State, Amount = Amount });
                         ACC.SC25 = 0;
                     }
                     catch (Exception ex)
@@ -492,7 +492,7 @@ namespace MilaVio
                     try
                     {
                         clsStructer.RunOrder Rn = new clsStructer.RunOrder() { AccId = CrdAccId, TransCode = Trans_C_Code, ValDate = ValDate, AcState = ACC.Ac_State, Amount = Amount };
-                        p_Glb.StndingOrder.Internal_Run_St_Order_ByTrans(Rn, false, 0);
+                        p_Glb.StandingOrder.Internal_Run_St_Order_ByTrans(Rn, false, 0);
 
                         ACC.SC07 = 0;
                     }
@@ -503,7 +503,7 @@ namespace MilaVio
                 // Once funds have arrived, deferred system charges on the credit account are
                 // retried.
                 if (! IgnoreReserve)
-                Internal_Check_Sysyem_Charge_Res(CrdAccId);
+                Internal_Check_System_Charge_Res(CrdAccId);
                 RetVal = Trans1;
                 Trans2_Id = TempTr2;
             }
@@ -660,13 +660,13 @@ namespace MilaVio
             Int64 Trans1 = Trans_Id;
             string SQL = "SELECT ECS_Transaction_Today.TR_Id,ECS_Transaction_Today.Tr_LinkTrans FROM ECS_Transaction_Today  LEFT OUTER JOIN ECS_Transaction_Today AS ECS_Transaction_Today_1 ON ECS_Transaction_Today.Tr_LinkTrans =  ECS_Transaction_Today_1.TR_Id WHERE(ECS_Transaction_Today.TR_Id = {0})OR(ECS_Transaction_Today.Tr_LinkTrans = {0}) ORDER BY ECS_Transaction_Today.Tr_LinkTrans DESC";
             DataTable rs = p_Glb.DB.FillDataTable(string.Format(SQL, Trans_Id));
-            Int64 Reco;
+            Int64 LinkId;
             for (int i = 0; i < rs.Rows.Count; i++)
             {
-                long ss = modFunc.FixLong(rs.Rows[i][0]);
-                if (ss > 0 && ss != Trans1)
+                long Id = modFunc.FixLong(rs.Rows[i][0]);
+                if (Id > 0 && Id != Trans1)
                 {
-                    Trans1 = ss;
+                    Trans1 = Id;
                     break;
                 }
             }
@@ -674,9 +674,9 @@ namespace MilaVio
 
             
            // A balance check is requested by the caller, so ignoreBalance is its negation.
-           Reco = TransDelete_Based(Trans1, !ChkBalance, IgnoreInternalAcc);
-            if (Reco>0 & p_Glb.Vars.p_ErrorNumber == 0)
-                TransDelete_Based(Reco, !ChkBalance, IgnoreInternalAcc);
+           LinkId = TransDelete_Based(Trans1, !ChkBalance, IgnoreInternalAcc);
+            if (LinkId>0 & p_Glb.Vars.p_ErrorNumber == 0)
+                TransDelete_Based(LinkId, !ChkBalance, IgnoreInternalAcc);
             return p_Glb.Vars.p_ErrorNumber == 0;
         }
         public void Internal_Item_Clear()
@@ -800,10 +800,10 @@ namespace MilaVio
                 if (Ret != 0)
                 {
                     if (RunLoan_Master.Count >0)
-                        p_Glb.StndingOrder.Run_Loans_standingOrdera(RunLoan_Master);
+                        p_Glb.StandingOrder.Run_Loans_StandingOrder(RunLoan_Master);
 
                     if (RunList_SWith.Count > 0)
-                        p_Glb.StndingOrder.Internal_Run_St_Order_ByTrans(RunList_SWith,false,0);
+                        p_Glb.StandingOrder.Internal_Run_St_Order_ByTrans(RunList_SWith,false,0);
                 }
                 else
                     p_Glb.Vars.p_ErrorNumber = 8010;
@@ -816,7 +816,7 @@ namespace MilaVio
                     long aid = p_Glb.Vars.Transaction_AccountArray[i].AccId;
                     double amo = p_Glb.Vars.Transaction_AccountArray[i].Amount;
                     if (amo > 0)
-                        Internal_Check_Sysyem_Charge_Res(aid);
+                        Internal_Check_System_Charge_Res(aid);
 
                 }
             }
@@ -930,7 +930,7 @@ namespace MilaVio
             try
             {
                 // This passes IgnoreReserve true, so it does not re-enter
-                // Internal_Check_Sysyem_Charge_Res. It also makes the balance check ignore
+                // Internal_Check_System_Charge_Res. It also makes the balance check ignore
                 // reserved funds.
                 Tr1 = Internal_TransByCode_Add(ChargAccId, AccId, Tr, Amount, ref Tr2, Tr, Desc, null, 0, 0, default(DateTime), 0, false, true, Func, 0, true);
             }
@@ -962,7 +962,7 @@ namespace MilaVio
         /// only when its charge posts; EnableChangeToRes is false, so a failed retry adds no new
         /// reserve.
         /// </summary>
-        public void Internal_Check_Sysyem_Charge_Res(long AccId)
+        public void Internal_Check_System_Charge_Res(long AccId)
         {
             string SQL = string.Format("SELECT RB_Id,RB_Amount,RB_Desc,RB_Date,AcCharg_Id,Tr,Func FROM ECS_Res_Balance LEFT OUTER JOIN ECS_Res_System ON RB_Id=RS_ResId WHERE(RB_ResReas=-1)AND(RB_AccId={0});", AccId);
 

@@ -8,19 +8,19 @@ namespace MilaVio
     /// <summary>
     /// تنفيذ الاوامر المستديمة والقروض بعد ورود مبلغ دائن على الحساب
     /// </summary>
-    class modStndingOrder
+    class modStandingOrder
     {
         clsGlobal p_Glb;
-        public modStndingOrder(clsGlobal glb)
+        public modStandingOrder(clsGlobal glb)
         {
             this.p_Glb = glb;
         }
 
-        public void Run_Loans_standingOrdera(clsStructer.RunOrder Rn)
+        public void Run_Loans_StandingOrder(clsStructer.RunOrder Rn)
         {
             Run_Orders(Rn, true, false, 0);
         }
-        public void Run_Loans_standingOrdera(List<clsStructer.RunOrder> RunList)
+        public void Run_Loans_StandingOrder(List<clsStructer.RunOrder> RunList)
         {
             foreach (clsStructer.RunOrder Rn in RunList) Run_Orders(Rn, true, false, 0);
         }
