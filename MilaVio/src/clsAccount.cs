@@ -83,10 +83,7 @@ namespace MilaVio
             clsStructer.AcTypeInfo _AcTypeInfo ;
             _AcTypeInfo.AccType = 0;
             _AcTypeInfo.CustType = 0;
-
             _AcTypeInfo.CustClass = 0;
-            _AcTypeInfo.CustClass = 0;
-            _AcTypeInfo.CustType = 0;
 
             _AcTypeInfo.Sc06 = 0;
             _AcTypeInfo.Sc16 = 0;

@@ -130,14 +130,12 @@ namespace MilaVio
         public void Set_Attrib(Int64 Acc_Id, string New_Attrib)
         {
             p_Glb.Add_Sys_Log("Set_Attrib", Acc_Id, New_Attrib);
-            string str_Attrib = "";
             if (New_Attrib != "")
             {
                 New_Attrib = New_Attrib + "0000000000";
                 New_Attrib = New_Attrib.Substring(0, 10);
-                str_Attrib = modFunc.Get_RandomNum(8);
                 string SQ2 = "UPDATE ECS_Master_SC SET MA_Zajel_Attrib = N'{1}' WHERE MS_AccId={0}";
-                if (!p_Glb.DB.ExecuteNonQuery(String.Format(SQ2, Acc_Id, SqlText(New_Attrib)))) str_Attrib = New_Attrib;
+                p_Glb.DB.ExecuteNonQuery(String.Format(SQ2, Acc_Id, SqlText(New_Attrib)));
             }
         }
         public string Get_Id(Int64 Acc_Id, bool Create_New = false)

@@ -25,7 +25,6 @@ namespace MilaVio
             if (Dt.Rows.Count > 0)
             {
                 long AccId = modFunc.FixLong(Dt.Rows[0]["RB_AccId"]);
-                long AccAmount = modFunc.FixLong(Dt.Rows[0]["RB_Amount"]);
                 string Res_desc = modFunc.FixNull(Dt.Rows[0]["RB_Desc"]);
                 DateTime ResDate = Convert.ToDateTime(modFunc.FixNull(Dt.Rows[0]["RB_Date"]));
                 string ResDateShort = ResDate.ToString("yyyy/MM/dd");

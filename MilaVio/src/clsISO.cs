@@ -25,10 +25,8 @@ namespace MilaVio
             DataTable Dt = p_Glb.DB.FillDataTable(SQL);
             if (Dt.Rows.Count > 0)
             {
-                // AccAmount is read but the posted amount is always the Amount argument, so it may
-                // differ from the hold.
+                // The posted amount is always the Amount argument, so it may differ from the hold.
                 long AccId = modFunc.FixLong(Dt.Rows[0]["RB_AccId"]);
-                long AccAmount = modFunc.FixLong(Dt.Rows[0]["RB_Amount"]);
                 string Res_desc = modFunc.FixNull(Dt.Rows[0]["RB_Desc"]);
                 // An empty or null RB_Date makes Convert.ToDateTime throw here, before any
                 // transaction is begun.

@@ -91,9 +91,7 @@ namespace MilaVio
         {
             p_Glb.Add_Sys_Log("OpenFinaDay", Brn, Day, Month, Year);
             Random r = new Random();
-            // Next(0, 10) already returns 0 to 9, so the X == 10 guard never triggers.
             int X = r.Next(0, 10);
-            if (X == 10) X = 9;
 
             // Each part is left-padded with zeros and cut from the right, so values with too many
             // digits keep only their last digits; branch 123 becomes "23".
@@ -124,8 +122,7 @@ namespace MilaVio
                 final += KDE.IndexOf(h).ToString();
             }
 
-            string o;
-            o = X.ToString() + final;
+            string o = X.ToString() + final;
 
 
             // o is 11 characters (X plus 10 digits); the output takes characters 0-2, 3-5 and

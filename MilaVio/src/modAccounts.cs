@@ -62,7 +62,6 @@ namespace MilaVio
         public string int_Get_Acc_Num(long AccId)
         {
             string AcNum = "";
-            int_Get_Acc_Num(AccId, ref AcNum);
             return int_Get_Acc_Num(AccId, ref AcNum);
         }
         /// <summary>

@@ -151,13 +151,13 @@ namespace MilaVio
         /// </summary>
         internal long Internal_Chq_Set_To_Use(long AccId, long Chq_No)
         {
-            double Res = 0;
+            long BookId = 0;
             long ret = 0;
             string SQL;
             SQL = "Select CI_Id from ECS_Chq_Iss Where CI_AccId={0} and CI_FirstNo<={1} and (CI_FirstNo+CI_Count)>{1}";
             DataTable Dt;
             Dt = p_Glb.DB.FillDataTable(string.Format(SQL, AccId, Chq_No));
-            if (Dt.Rows.Count > 0) Res = modFunc.FixLong(Dt.Rows[0]["CI_Id"]);
+            if (Dt.Rows.Count > 0) BookId = modFunc.FixLong(Dt.Rows[0]["CI_Id"]);
                 else ret = 9700;
 
             if (ret == 0)
@@ -172,10 +172,10 @@ namespace MilaVio
                     long Cu_Id = 0, New_Last_CU = 0, New_Last_Id = 0, New_First_CU = 0;
 
                     SQL = "select * from ECS_Chq_Used Where CU_BookId={0}";
-                    Dt = p_Glb.DB.FillDataTable(string.Format(SQL, Res));
+                    Dt = p_Glb.DB.FillDataTable(string.Format(SQL, BookId));
                     // P is set when a range ends just before Chq_No and is extended to end at it;
                     // N when a range starts just after it and is moved to start at it.
-                    for (int i = 0, loopTo = Dt.Rows.Count - 1; i <= loopTo; i++)
+                    for (int i = 0; i < Dt.Rows.Count; i++)
                     {
                         Cu_Id = modFunc.FixLong(Dt.Rows[i]["CU_Id"]);
                         New_Last_CU = modFunc.FixLong(Dt.Rows[i]["CU_Last_NO"]);
@@ -184,7 +184,7 @@ namespace MilaVio
                         if (New_Last_CU == PreviousChq)
                         {
                             SQL = "UPDATE ECS_Chq_Used SET CU_Last_NO = {1} WHERE (CU_BookID = {0})AND(CU_Last_NO = {2})";
-                            if (p_Glb.DB.ExecuteNonQuery(string.Format(SQL, Res, Chq_No, New_Last_CU)))
+                            if (p_Glb.DB.ExecuteNonQuery(string.Format(SQL, BookId, Chq_No, New_Last_CU)))
                                 P = true;
                             else
                                 ret = 8200;
@@ -193,7 +193,7 @@ namespace MilaVio
                         if (New_First_CU == NextChq)
                         {
                             SQL = "UPDATE ECS_Chq_Used SET CU_First_NO = {1} WHERE (CU_BookID = {0})AND(CU_First_NO = {2})";
-                            if (p_Glb.DB.ExecuteNonQuery(string.Format(SQL, Res, Chq_No, New_First_CU)))
+                            if (p_Glb.DB.ExecuteNonQuery(string.Format(SQL, BookId, Chq_No, New_First_CU)))
                                 N = true;
                             else
                                 ret = 8200;
@@ -210,7 +210,7 @@ namespace MilaVio
                     if (ret == 0 & P & N)
                     {
                         SQL = "select CU_Last_NO from ECS_Chq_Used Where CU_BookId={0} and CU_First_NO = {1}";
-                        Dt = p_Glb.DB.FillDataTable(string.Format(SQL, Res, Chq_No));
+                        Dt = p_Glb.DB.FillDataTable(string.Format(SQL, BookId, Chq_No));
                         Last_Chq = modFunc.FixLong(Dt.Rows[0]["CU_Last_NO"]);
                         if (Last_Chq == 0)
                         {
@@ -226,21 +226,21 @@ namespace MilaVio
                             // Chq_No is extended to Last_Chq. Example: ranges 1-4 and 6-9, Chq_No
                             // 5: they become 1-5 and 5-9, then 5-9 is removed and 1-5 becomes 1-9.
                             SQL = "delete from ECS_Chq_Used Where CU_BookId={0} and CU_First_NO = {1}";
-                            if (!p_Glb.DB.ExecuteNonQuery(string.Format(SQL, Res, Chq_No)))
+                            if (!p_Glb.DB.ExecuteNonQuery(string.Format(SQL, BookId, Chq_No)))
                                 ret = 8200;
                         }
 
                         if (ret == 0)
                         {
                             SQL = "UPDATE ECS_Chq_Used set CU_Last_NO={0} Where CU_BookId={1} and CU_Last_NO={2}";
-                            if (!p_Glb.DB.ExecuteNonQuery(string.Format(SQL, Last_Chq, Res, Chq_No)))
+                            if (!p_Glb.DB.ExecuteNonQuery(string.Format(SQL, Last_Chq, BookId, Chq_No)))
                                 ret = 8200;
                         }
                     }
                     else if (ret == 0 & !P & !N)
                     {
                         SQL = "INSERT INTO ECS_Chq_Used(CU_BookID,CU_First_NO,CU_Last_NO,CU_AccID)VALUES({0},{1},{2},{3})";
-                        if (!p_Glb.DB.ExecuteNonQuery(string.Format(SQL, Res, Chq_No, Chq_No, AccId)))
+                        if (!p_Glb.DB.ExecuteNonQuery(string.Format(SQL, BookId, Chq_No, Chq_No, AccId)))
                             ret = 8200;
                     }
                 }
@@ -279,7 +279,7 @@ namespace MilaVio
                     SQL = "select CU_Id,CU_First_NO,CU_Last_NO from ECS_Chq_Used Where CU_BookID={0} and CU_First_NO<={1} and CU_Last_NO >={1}";
                     Dt = p_Glb.DB.FillDataTable(string.Format(SQL, BookId, Chq_No));
 
-                    for (int i = 0, loopTo = Dt.Rows.Count - 1; i <= loopTo; i++)
+                    for (int i = 0; i < Dt.Rows.Count; i++)
                     {
                         long CU_Id = modFunc.FixLong(Dt.Rows[i]["CU_Id"]);
                         long First_NO = modFunc.FixLong(Dt.Rows[i]["CU_First_NO"]);

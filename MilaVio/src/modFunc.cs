@@ -144,14 +144,13 @@ namespace MilaVio
             return ret;
         }
 
-        internal static string Format(string Fromat, object Number, long Pwr = 1)
+        internal static string Format(string Pattern, object Number, long Pwr = 1)
         {
             double n = FixDouble(Number);
-            double p = (double) Pwr;
 
             // The value is divided by Pwr before formatting; Format("0.00", 12345, 100) gives
             // "123.45".
-            return string.Format("{0:" + Fromat + "}", (n / p));
+            return string.Format("{0:" + Pattern + "}", n / Pwr);
         }
 
         /// <summary>

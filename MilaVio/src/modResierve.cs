@@ -18,15 +18,13 @@ namespace MilaVio
 
             DateTime ResDate = new DateTime();
             int ResReas = 0;
-            long ResAmount;
             string ResDesc = "";
 
             long Chq_No = 0;
             int Chq_Bank = 0;
             int Chq_Branch = 0;
 
-            string Sql = "";
-            Sql = string.Format("select RB_Date, RB_ResReas, RB_Amount, RB_Desc from ECS_Res_Balance Where RB_AccId={0} and RB_Id={1}", AccId, RB_Id);
+            string Sql = string.Format("select RB_Date, RB_ResReas, RB_Amount, RB_Desc from ECS_Res_Balance Where RB_AccId={0} and RB_Id={1}", AccId, RB_Id);
             var Dt = p_Glb.DB.FillDataTable(Sql);
             bool Found = false;
 
@@ -43,7 +41,6 @@ namespace MilaVio
                     ResDate = TMP_Date;
 
                 ResReas = modFunc.FixInt(Dt.Rows[0]["RB_ResReas"]);
-                ResAmount = modFunc.FixLong(Dt.Rows[0]["RB_Amount"]);
                 ResDesc = modFunc.FixNull(Dt.Rows[0]["RB_Desc"]);
                 // ret reports only whether the balance row delete succeeded; the detail delete
                 // result is ignored.
@@ -119,8 +116,6 @@ namespace MilaVio
                 int FlagEnd = 0;
                 if (AddUserID)
                     AddUser = p_Glb.Vars.p_Current_User_Id;
-                else
-                    AddUser = 0;
                 if (EndDate != new DateTime())
                 {
                     FlagEnd = 1;

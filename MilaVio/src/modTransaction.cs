@@ -62,7 +62,7 @@ namespace MilaVio
                     bool Without_Effict = false)
         
         {
-            System.Int64 RetVal = 0;
+            Int64 RetVal = 0;
 
             p_Glb.Error_Clear();
 
@@ -115,8 +115,6 @@ namespace MilaVio
                 else 
                 {
 
-
-                    string ConnectionString = p_Glb.Vars.p_Conn.ConnectionString;
 
                     AccNum = modFunc.FixNull(Rs_One.Rows[0]["Ma_AcNum"]);
                     CurrencyID = modFunc.FixInt(Rs_One.Rows[0]["Ma_Ccy"]);
@@ -484,7 +482,7 @@ namespace MilaVio
                         p_Glb.StandingOrder.Run_Loans_StandingOrder(new clsStructer.RunOrder() { AccId = CrdAccId, TransCode = Trans_C_Code, ValDate = ValDate, AcState = ACC.Ac_State, Amount = Amount });
                         ACC.SC25 = 0;
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     { }
                 }
                 if (RunStandOrders & ACC.SC07 > 0)
@@ -496,7 +494,7 @@ namespace MilaVio
 
                         ACC.SC07 = 0;
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     { }
 
                 }
@@ -532,7 +530,7 @@ namespace MilaVio
                 else
                     ret = id2;
             }
-            catch (Exception ex)
+            catch (Exception)
             { }
             return ret;
         }
@@ -600,7 +598,7 @@ namespace MilaVio
                 BalansVal = Get_Actual_Balance(AccId, true, false, Trcode);
                 // This gives +1 for a credit and -1 for a debit. Amount is never zero here,
                 // because Sc1*Amount > 0 was checked.
-                int BaseCr_DrEranse = (int)((double)Amount / (double)Math.Abs(Amount));
+                int BaseCr_DrEranse = (int)(Amount / Math.Abs(Amount));
                 if (!(IgnoreInternalAcc & AutoRes == 0 & InternalAcc))
                         if (!ignoreBalance)
                            if(BaseCr_DrEranse * Sc1 == 1 & (BalansVal - Amount) * Sc1 < 0)
@@ -841,7 +839,7 @@ namespace MilaVio
                 {
                     p_Glb.Error_Clear();
                     Int64 TrId = modFunc.FixLong(rs.Rows[i]["TR_Id"]);
-                    Int64 TrID_2 = TransDelete_Based(TrId, ignoreBalance, IgnoreInternalAcc, Without_Effict);
+                    TransDelete_Based(TrId, ignoreBalance, IgnoreInternalAcc, Without_Effict);
                     if (p_Glb.Vars.p_ErrorNumber > 0)
                     {
 
@@ -889,7 +887,7 @@ namespace MilaVio
                     if (j != 0)
                         p_Glb.DB.ExecuteNonQuery(string.Format(SQL, RetVal, j, r, k,RemoteTrans));
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     RetVal = 0;
                     break;
@@ -975,12 +973,7 @@ namespace MilaVio
                     long Id = modFunc.FixLong(Rs.Rows[i]["RB_Id"]);
                     long Amount = modFunc.FixLong(Rs.Rows[i]["RB_Amount"]);
                     string Description = modFunc.FixNull(Rs.Rows[i]["RB_Desc"]);
-                    object O1 = Rs.Rows[i]["RB_Date"];
-                    string RDate;
-                    DateTime oo;
-                    oo = default(DateTime);
-                    oo = modFunc.FixDate((object)O1, oo);
-                    RDate = oo.ToString("yyyy/MM/dd");
+                    string RDate = modFunc.FixDate(Rs.Rows[i]["RB_Date"], default(DateTime)).ToString("yyyy/MM/dd");
                     Int64 ChargAccId = modFunc.FixLong(Rs.Rows[i]["AcCharg_Id"]);
                     int Func = modFunc.FixInt(Rs.Rows[i]["Func"]);
                     int Tr = modFunc.FixInt(Rs.Rows[i]["Tr"]);
@@ -1015,33 +1008,33 @@ namespace MilaVio
             //take the balance for every acc from fin
             string dbName = "F" + modFunc.Format("000", p_Glb.Vars.p_Branch_Id) + Dat.ToString("yyyy");
             string FilePath = p_Glb.Vars.p_Fina_Path + dbName + "\\" + dbName + ".mdb" ;
-            bool exsits = System.IO.File.Exists(FilePath);
-          bool exsits2 = System.IO.File.Exists( (p_Glb.Vars.mdb_ccTrusts));
-            if (exsits & exsits2)
+            bool FileExists = System.IO.File.Exists(FilePath);
+            bool TrustsExists = System.IO.File.Exists(p_Glb.Vars.mdb_ccTrusts);
+            if (FileExists & TrustsExists)
             {
                 DataColumn DC;
                 DC = new DataColumn();
-                DC.DataType = System.Type.GetType("System.String");
+                DC.DataType = typeof(string);
                 DC.ColumnName = "AcNum";
                 Ret.Columns.Add(DC);
 
                 DC = new DataColumn();
-                DC.DataType = System.Type.GetType("System.String");
+                DC.DataType = typeof(string);
                 DC.ColumnName = "AcName";
                 Ret.Columns.Add(DC);
 
                 DC = new DataColumn();
-                DC.DataType = System.Type.GetType("System.Double");
+                DC.DataType = typeof(double);
                 DC.ColumnName = "Balance";
                 Ret.Columns.Add(DC);
 
                 DC = new DataColumn();
-                DC.DataType = System.Type.GetType("System.Int32");
+                DC.DataType = typeof(int);
                 DC.ColumnName = "Side";
                 Ret.Columns.Add(DC);
 
                 DC = new DataColumn();
-                DC.DataType = System.Type.GetType("System.String");
+                DC.DataType = typeof(string);
                 DC.ColumnName = "State";
                 Ret.Columns.Add(DC);
 
@@ -1118,9 +1111,8 @@ namespace MilaVio
                         }
                     }
                 }
-                catch (Exception ax)
+                catch (Exception)
                 {
-                    string t = ax.Message;
                     p_Glb.Vars.p_Error_Desc = p_Glb.Obrilio.Get_Error_Desc(8200);
                 }
 
