@@ -21,7 +21,7 @@ namespace Zajel
         private string Obrilio_DB = "";
         private string Obrilio_Server = "";
         private string ZajelVer = "";
-        private bool shotText = false;
+        private bool shortText = false;
         private JsonLib jo = new JsonLib();
 
         public ZajelLib()
@@ -65,7 +65,7 @@ namespace Zajel
         }
         public string Send(string request)
         {
-            string r = "";
+            string cmd = "";
             Add_IIS_Log("< " + request);
             int x_sec_kind = 0;
             if ((request + "   ").Substring(0, 3).Trim() == "#~#")
@@ -87,7 +87,7 @@ namespace Zajel
             else
             {
                 jo.body = clsSecBase64.ReSec(request);
-                r = jo.GetValue("cmd").ToLower();
+                cmd = jo.GetValue("cmd").ToLower();
                 string key = jo.GetValue("key");
                 createTag = jo.GetValue("tag");
                 string acc_num = jo.GetValue("acc_num");
@@ -97,7 +97,7 @@ namespace Zajel
                 cStructer.Active active = new cStructer.Active();
                 bool forceOpen = false;
 
-                if (r == "open")
+                if (cmd == "open")
                 {
                     forceOpen = true;
                     string db1 = jo.GetValue("db");
@@ -106,7 +106,7 @@ namespace Zajel
 
                 }
 
-                if (r == "ping")
+                if (cmd == "ping")
                 {
                     if (!isOpen)
                     {
@@ -125,7 +125,7 @@ namespace Zajel
                 }
 
 
-                if (r == "login")
+                if (cmd == "login")
                 {
                     if (createTag != "")
                     {
@@ -139,7 +139,7 @@ namespace Zajel
                         AddJ = Login(createTag, user_name, ref tmpActive);
                     }
                 }
-                else if (r != "ping" && isOpen)
+                else if (cmd != "ping" && isOpen)
                 {
                     cStructer.Order_Details ord = Check_Order(createTag);
                     if (ord.Is_Valid)
@@ -155,12 +155,12 @@ namespace Zajel
 
                         }
                         catch (Exception ) { }
-                        if (r == "account_info")
+                        if (cmd == "account_info")
                         {
                             forceOpen = true;
                             AddJ = p_Glb.Account.Account_Info(active, accId);
                         }
-                        if (r == "account_statement")
+                        if (cmd == "account_statement")
                         {
                             forceOpen = true;
                             DateTime sdt = modFunc.FixLDate(jo.GetValue("sdate"));
@@ -168,19 +168,19 @@ namespace Zajel
                             int lang = modFunc.FixVal(jo.GetValue("lang"));
                             AddJ = p_Glb.Account.Account_Statement(active, accId, sdt, page, lang);
                         }
-                        if (r == "get_sign")
+                        if (cmd == "get_sign")
                         {
                             forceOpen = true;
-                            AddJ = p_Glb.Account.Get_Sigin(active, accId, 20);
+                            AddJ = p_Glb.Account.Get_Sign(active, accId, 20);
                         }
 
-                        if (r == "add_kaid")
+                        if (cmd == "add_kaid")
                         {
                             forceOpen = true;
                             AddJ = p_Glb.Transaction.Add_Kaid(active, jo.body);
                         }
 
-                        if (r == "delete_kaid")
+                        if (cmd == "delete_kaid")
                         {
                             forceOpen = true;
                             int test = modFunc.FixVal(jo.GetValue("test"));
@@ -188,14 +188,14 @@ namespace Zajel
                             AddJ = p_Glb.Transaction.DeleteKaid(active, token, test);
                         }
 
-                        if (r == "releas_res")
+                        if (cmd == "releas_res")
                         {
                             forceOpen = true;
                             string res_toke = jo.GetValue("res_toke");
                             AddJ = p_Glb.Transaction.ReleaseRes(active, res_toke);
                         }
 
-                        if (r == "run_sql")
+                        if (cmd == "run_sql")
                         {
                             forceOpen = true;
                             string sql = jo.GetValue("sql");
@@ -203,7 +203,7 @@ namespace Zajel
                             AddJ = p_Glb.ObrilioFunc.RunSQL(active, sql, page);
                         }
 
-                        if (r == "update_zajel")
+                        if (cmd == "update_zajel")
                         {
                             forceOpen = true;
                             string mobile = jo.GetValue("mobile");
@@ -215,7 +215,7 @@ namespace Zajel
                             AddJ = p_Glb.Account.Update_Zajel(active, accId, mobile, zajel_id, zajel_attrib, email, fax, telex);
                         }
 
-                        if (r == "update_iso_info")
+                        if (cmd == "update_iso_info")
                         {
                             forceOpen = true;
                             string card_num = jo.GetValue("Iso_Card_Num");
@@ -223,7 +223,7 @@ namespace Zajel
                             AddJ = p_Glb.Account.Update_Iso_info(active, accId, card_num, card_state);
                         }
 
-                        if (r == "update_iso_group")
+                        if (cmd == "update_iso_group")
                         {
                             forceOpen = true;
                             string acc_list = jo.GetValue("acc_list");
@@ -231,7 +231,7 @@ namespace Zajel
                             AddJ = p_Glb.Account.update_iso_group(active, acc_list, card_state);
                         }
 
-                        if (r == "get_last_trans")
+                        if (cmd == "get_last_trans")
                         {
                             forceOpen = true;
                             int flag = modFunc.FixVal(jo.GetValue("flag"));
@@ -240,7 +240,7 @@ namespace Zajel
                             AddJ = p_Glb.Account.GetLast_Trans(active, accId, flag, count, tr);
                         }
 
-                        if (r == "get_transacion_for_sms")
+                        if (cmd == "get_transacion_for_sms")
                         {
                             forceOpen = true;
                             int accid = modFunc.FixVal(jo.GetValue("accid"));
@@ -259,11 +259,6 @@ namespace Zajel
                             r_footer = p_Glb.ObrilioFunc.FooterResult(active, false);
                         }
 
-                        string rText = request.Replace("\r", "");
-                        rText = rText.Replace("\n", "");
-                        for (int i01 = 1; i01 < 3; i01++)
-                            rText = rText.Replace("  ", " ");
-
                     }
                     else
                     if (!openCmd)
@@ -271,18 +266,18 @@ namespace Zajel
                         AddJ = modFunc.Set_Json_Error(ord.Error, ord.Error_Desc);
                     }
                 }
-                else if (r != "ping" && !openCmd)
+                else if (cmd != "ping" && !openCmd)
                 {
                     AddJ = modFunc.Set_Json_Error(141, p_Glb.SysErrorLst[141]);
                 }
             }
 
-            if (r != "ping")
+            if (cmd != "ping")
             {
-                Add_IIS_Log("> " + modFunc.FinalResult(AddJ, shotText, true));
+                Add_IIS_Log("> " + modFunc.FinalResult(AddJ, shortText, true));
                 AddJ += r_footer;
                 AddJ += ",✓  ♪db♪ : ♪" + Obrilio_DB + "♪";
-                AddJ = modFunc.FinalResult(AddJ, shotText);
+                AddJ = modFunc.FinalResult(AddJ, shortText);
                 if (x_sec_kind == 1)
                 {
                     AddJ = clsSecBase64.Sec64(AddJ);
@@ -338,13 +333,13 @@ namespace Zajel
                 Res.Obrilio = new MilaVio.Main(1);
                 Res.Obrilio.System.OpenConnection(this.Obrilio_Server, ref this.Obrilio_DB, App_Id);
                 Res.Is_HQ = ord.Is_HQ;
-                string n01 = "000" + Obrilio.System.Branch_Id.ToString().Trim();
-                n01 = n01.Substring(n01.Length - 3);
-                string n02 = "000" + Obrilio.System.Bank_Id.ToString().Trim();
-                n02 = n02.Substring(n02.Length - 3);
-                string lg = $"Msys{n02}{n01}";
-                string ps = $"ps{n01}";
-                if (Res.Obrilio.System.Login(lg, ps, lg))
+                string brn = "000" + Obrilio.System.Branch_Id.ToString().Trim();
+                brn = brn.Substring(brn.Length - 3);
+                string bnk = "000" + Obrilio.System.Bank_Id.ToString().Trim();
+                bnk = bnk.Substring(bnk.Length - 3);
+                string loginName = $"Msys{bnk}{brn}";
+                string password = $"ps{brn}";
+                if (Res.Obrilio.System.Login(loginName, password, loginName))
                 {
                     Res.LastUse = System.DateTime.Now;
                     Res.Order = Tag;
@@ -352,7 +347,7 @@ namespace Zajel
                     p_Glb.SaveUser(Res);
                     ActiveList.Add(Res);
                     retAct = Res;
-                    r = string.Format(modFunc.errTag);
+                    r = modFunc.errTag;
                     r += $",✓  ♪bnk_name♪ : ♪{modFunc.STrim(Obrilio.System.Bank_Name)}♪,✓  ♪brn_name♪ : ♪{modFunc.STrim(Obrilio.System.Branch_Name)}♪,✓  ♪brn_type♪ : ♪{modFunc.STrim(Obrilio.System.Branch_Type)}♪,✓  ♪clr_zone♪ : {Obrilio.System.Branch_ClearanceZone},";
                     r += $"✓  ♪zjl_ver♪ : ♪{this.ZajelVer}♪,✓  ♪mzn_ver♪ : ♪{Obrilio.System.Version}♪,✓  ♪server♪ : ♪{this.Obrilio_Server}♪";
                     r += p_Glb.ObrilioFunc.FooterResult(Res, false);
@@ -368,7 +363,6 @@ namespace Zajel
             {
                 Res.Is_HQ = false;
                 Res.BranchId = 0;
-                Res.Is_HQ = false;
                 r = modFunc.Set_Json_Error(ord.Error, ord.Error_Desc);
             }
             return r;
@@ -398,27 +392,27 @@ namespace Zajel
             string txt = "SELECT Br_WLT_Acc_In,Br_WLT_Acc_Out,Br_PAY_Acc_In,Br_PAY_Acc_Out FROM RMT_Branch WHERE Br_State=1 and Br_Id={0}";
             mzn.System.OpenAdvance("667788");
             System.Data.DataTable dt = mzn.Data.Fill_Table(string.Format(txt, brn));
-            string a01 = "";
-            string a02 = "";
-            string a11 = "";
-            string a12 = "";
+            string wltIn = "";
+            string wltOut = "";
+            string payIn = "";
+            string payOut = "";
             if (dt.Rows.Count > 0)
             {
-                if (dt.Rows[0]["Br_WLT_Acc_In"] != System.DBNull.Value) a01 = dt.Rows[0]["Br_WLT_Acc_In"].ToString().Trim();
-                if (dt.Rows[0]["Br_WLT_Acc_Out"] != System.DBNull.Value) a02 = dt.Rows[0]["Br_WLT_Acc_Out"].ToString().Trim();
-                if (dt.Rows[0]["Br_PAY_Acc_In"] != System.DBNull.Value) a11 = dt.Rows[0]["Br_PAY_Acc_In"].ToString().Trim();
-                if (dt.Rows[0]["Br_PAY_Acc_Out"] != System.DBNull.Value) a12 = dt.Rows[0]["Br_PAY_Acc_Out"].ToString().Trim();
+                if (dt.Rows[0]["Br_WLT_Acc_In"] != System.DBNull.Value) wltIn = dt.Rows[0]["Br_WLT_Acc_In"].ToString().Trim();
+                if (dt.Rows[0]["Br_WLT_Acc_Out"] != System.DBNull.Value) wltOut = dt.Rows[0]["Br_WLT_Acc_Out"].ToString().Trim();
+                if (dt.Rows[0]["Br_PAY_Acc_In"] != System.DBNull.Value) payIn = dt.Rows[0]["Br_PAY_Acc_In"].ToString().Trim();
+                if (dt.Rows[0]["Br_PAY_Acc_Out"] != System.DBNull.Value) payOut = dt.Rows[0]["Br_PAY_Acc_Out"].ToString().Trim();
             }
-            if (idx == 1) r = mzn.Account.Get_Acc_Id(a01, 0);
-            if (idx == 2) r = mzn.Account.Get_Acc_Id(a02, 0);
-            if (idx == 3) r = mzn.Account.Get_Acc_Id(a11, 0);
-            if (idx == 4) r = mzn.Account.Get_Acc_Id(a12, 0);
+            if (idx == 1) r = mzn.Account.Get_Acc_Id(wltIn, 0);
+            if (idx == 2) r = mzn.Account.Get_Acc_Id(wltOut, 0);
+            if (idx == 3) r = mzn.Account.Get_Acc_Id(payIn, 0);
+            if (idx == 4) r = mzn.Account.Get_Acc_Id(payOut, 0);
             return r;
         }
-        private cStructer.Order_Details Check_Order(string Oder, bool Force = false)
+        private cStructer.Order_Details Check_Order(string Order, bool Force = false)
         {
             System.Data.DataTable dt = new System.Data.DataTable();
-            string[] tmp = (clsSecBase64.ReSec(Oder) + "^^^^^^^^^^").Split('^');
+            string[] tmp = (clsSecBase64.ReSec(Order) + "^^^^^^^^^^").Split('^');
             cStructer.Order_Details Res = new cStructer.Order_Details();
             try
             {
@@ -506,17 +500,17 @@ namespace Zajel
         private cStructer.Active GetAct(cStructer.Order_Details Ord, string Key)
         {
             cStructer.Active Result = new cStructer.Active();
-            int no = 0;
+            bool found = false;
             foreach (cStructer.Active act in this.ActiveList)
             {
                 if (act.Obrilio.System.Session_Id == Key)
                 {
                     Result = act;
-                    no = 1;
+                    found = true;
                     break;
                 }
             }
-            if (no == 0)
+            if (!found)
             {
                 Login("", "", ref Result, Ord);
             }
@@ -527,11 +521,10 @@ namespace Zajel
         private void init()
         {
             clsSecBase64.ReSec(clsSecBase64.Sec64("Tarek طارق"));
-            MilaVio.clsGlobal gg = new MilaVio.clsGlobal();
             ZajelVer = GetType().Assembly.GetName().Version.ToString();
             try
             {
-                shotText = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DORDANOR\ZajelServer", false).GetValue("ShortText", "").ToString().Trim() == "1";
+                shortText = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DORDANOR\ZajelServer", false).GetValue("ShortText", "").ToString().Trim() == "1";
             }
             catch (Exception ) { }
             try

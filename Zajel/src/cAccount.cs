@@ -95,10 +95,8 @@ namespace Zajel
                         reVal.ccy_format = Act.Obrilio.Currency.Get_Format(reVal.ccy);
                         reVal.ccy_power = Act.Obrilio.Currency.Get_Power(reVal.ccy);
                         reVal.pic_id = Act.Obrilio.Account.Get_Signature_Id(Acc_Id);
-                        reVal.clearans = 0;
                         reVal.iban = Act.Obrilio.Account.IBAN(Acc_Id);
-                        clsStructer.Balances ObrilioBalance = new clsStructer.Balances();
-                        ObrilioBalance = Act.Obrilio.Account.Get_BalanceDetailed(Acc_Id, 0);
+                        clsStructer.Balances ObrilioBalance = Act.Obrilio.Account.Get_BalanceDetailed(Acc_Id, 0);
                         reVal.balance = ObrilioBalance.Balance;
                         reVal.faci = ObrilioBalance.Faci;
                         reVal.reserve = ObrilioBalance.Resirve;
@@ -130,7 +128,7 @@ namespace Zajel
             return reVal;
         }
 
-        internal string Get_Sigin(cStructer.Active Act, long Acc_Id, int rate = 20)
+        internal string Get_Sign(cStructer.Active Act, long Acc_Id, int rate = 20)
         {
             string reVal = "";
             int Err = 0;
@@ -151,7 +149,7 @@ namespace Zajel
                         if (ItemImg2.Width > 640)
                         {
                             double _w = 640;
-                            double _h = (modFunc.FixDval(ItemImg2.Height) / modFunc.FixDval(ItemImg2.Width) * 640);
+                            double _h = (modFunc.FixDval(ItemImg2.Height) / modFunc.FixDval(ItemImg2.Width) * _w);
                             Bitmap image = new Bitmap(ItemImg2, new System.Drawing.Size(modFunc.FixVal(_w), modFunc.FixVal(_h)));
                             image.Save(FileNameC2, ImageFormat.Png);
                             image.Dispose();
@@ -271,19 +269,19 @@ namespace Zajel
                     retVal = retVal.Substring(0, retVal.Length - 2);
                 }
 
-                String hh = "";
+                String head = "";
                 if (Page == 1)
                 {
                     Int64 ErrNum = 0;
                     String ErrDesc = "";
-                    hh = fill_Acc_Info(Act, Acc_Id, out ErrNum, out ErrDesc);
+                    head = fill_Acc_Info(Act, Acc_Id, out ErrNum, out ErrDesc);
                 }
                 else
                 {
-                    hh = modFunc.errTag;
+                    head = modFunc.errTag;
                 }
-                hh += string.Format(",✓ ♪page♪ : {0},✓  ♪page_rows♪ : {1},✓  ♪total_rows♪ : {2},✓  ♪total_pages♪ : {3},✓", Page, PageRows, tCount, Pcount);
-                retVal = hh + "  ♪data♪ : [ ✓" + retVal + " ]";
+                head += string.Format(",✓ ♪page♪ : {0},✓  ♪page_rows♪ : {1},✓  ♪total_rows♪ : {2},✓  ♪total_pages♪ : {3},✓", Page, PageRows, tCount, Pcount);
+                retVal = head + "  ♪data♪ : [ ✓" + retVal + " ]";
 
             }
             else
@@ -298,7 +296,7 @@ namespace Zajel
             if (img.Width > 640)
             {
                 double _w = 640;
-                double _h = (modFunc.FixDval(img.Height) / modFunc.FixDval(img.Width) * 640);
+                double _h = (modFunc.FixDval(img.Height) / modFunc.FixDval(img.Width) * _w);
                 Bitmap image = new Bitmap(img, new System.Drawing.Size(modFunc.FixVal(_w), modFunc.FixVal(_h)));
                 img = image;
                 img.Save(compress_File2, ImageFormat.Png);
@@ -455,13 +453,13 @@ namespace Zajel
                     for (int i = 0; i < Dr.Length; i++)
                     {
                         string subOpt = "";
-                        string[] ss = (Dr[i] + "^^").Split('^');
-                        string tr_date = ss[0];
-                        double amount = modFunc.FixDval(ss[1]);
-                        string dc = ss[2];
+                        string[] fields = (Dr[i] + "^^").Split('^');
+                        string tr_date = fields[0];
+                        double amount = modFunc.FixDval(fields[1]);
+                        string dc = fields[2];
                         if (amount != 0)
                         {
-                            string am = ss[1];
+                            string am = fields[1];
                             if (dc == "-")
                             {
                                 am = "-" + am;

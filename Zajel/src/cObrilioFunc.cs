@@ -64,8 +64,8 @@ namespace Zajel
       }
       else
       {
-        string sfg = "";
-        int ss = 0;
+        string attrib = "";
+        int acState = 0;
         string acnum = "";
         int Ccy = 0;
 
@@ -73,20 +73,20 @@ namespace Zajel
         DataTable dt = Act.Obrilio.Data.Fill_Table(string.Format("SELECT MA_SC39,Ma_AcState,Ma_AcNum,Ma_Ccy FROM ECS_Master_SC INNER JOIN ECS_Master ON MS_AccId = ECS_Master.Ma_AccId WHERE Ma_ConfAcc = 1 and MA_AccId={0}", Acc_Id));
         if (dt.Rows.Count > 0)
         {
-          sfg = dt.Rows[0]["MA_SC39"].ToString().Trim();
-          if (sfg == "")
+          attrib = dt.Rows[0]["MA_SC39"].ToString().Trim();
+          if (attrib == "")
           {
-            sfg = "1";
+            attrib = "1";
           }
-          ss = modFunc.FixVal(dt.Rows[0]["Ma_AcState"]);
+          acState = modFunc.FixVal(dt.Rows[0]["Ma_AcState"]);
           acnum = dt.Rows[0]["Ma_AcNum"].ToString().Trim();
           Ccy = modFunc.FixVal(dt.Rows[0]["Ma_Ccy"]);
         }
-        sfg = sfg + "00";
-        bool isStop = sfg.Substring(0, 1) == "1";
-        bool byPassStop = sfg.Substring(1, 1) == "1";
+        attrib = attrib + "00";
+        bool isStop = attrib.Substring(0, 1) == "1";
+        bool byPassStop = attrib.Substring(1, 1) == "1";
 
-        if (ss != 0 & ss != 9 & !Act.Is_HQ)
+        if (acState != 0 & acState != 9 & !Act.Is_HQ)
         {
           Acc.Error = 191;
           Acc.ErrDesc = p_Glb.SysErrorLst[191];

@@ -17,7 +17,7 @@ namespace Zajel
 
     #region KAID
 
-    internal struct strctKid_items
+    internal struct strctKaid_items
     {
       internal string AcNum;
       internal long AccId;
@@ -62,27 +62,27 @@ namespace Zajel
           }
         }
         long KaidRmt = modFunc.FixLVal(jsn.GetValue("r_kaid"));
-        strctKid_items[] Kids = new strctKid_items[cn];
+        strctKaid_items[] Items = new strctKaid_items[cn];
         for (int i = 1; i < cn; i++)
         {
           string key = "acc_num_" + i.ToString();
           string acnum = jsn.GetValue(key);
           if (acnum != "")
           {
-            Kids[i].AcNum = GetAccNum_Sys(Act, acnum);
-            Kids[i].AccId = Act.Obrilio.Account.Get_Acc_Id(Kids[i].AcNum, Ccy);
-            if (Kids[i].AccId == 0)
+            Items[i].AcNum = GetAccNum_Sys(Act, acnum);
+            Items[i].AccId = Act.Obrilio.Account.Get_Acc_Id(Items[i].AcNum, Ccy);
+            if (Items[i].AccId == 0)
             {
               nErr = 190;
-              sErrDesc = string.Format("حساب {0} غير موجود", Kids[i].AcNum);
+              sErrDesc = string.Format("حساب {0} غير موجود", Items[i].AcNum);
             }
-            Kids[i].Amount = modFunc.FixLVal(jsn.GetValue("amount_" + i.ToString()));
-            Kids[i].Code = modFunc.FixVal(jsn.GetValue("cod_" + i.ToString()));
-            Kids[i].Desc = jsn.GetValue("desc_" + i.ToString());
-            Kids[i].Chq = modFunc.FixLVal(jsn.GetValue("chq_" + i.ToString()));
-            Kids[i].Func = modFunc.FixVal(jsn.GetValue("func_" + i.ToString()));
-            Kids[i].IgnoreBalance = modFunc.FixVal(jsn.GetValue("ignr_bal_" + i.ToString())) == 1;
-            Kids[i].Group = modFunc.FixVal(jsn.GetValue("group_" + i.ToString()));
+            Items[i].Amount = modFunc.FixLVal(jsn.GetValue("amount_" + i.ToString()));
+            Items[i].Code = modFunc.FixVal(jsn.GetValue("cod_" + i.ToString()));
+            Items[i].Desc = jsn.GetValue("desc_" + i.ToString());
+            Items[i].Chq = modFunc.FixLVal(jsn.GetValue("chq_" + i.ToString()));
+            Items[i].Func = modFunc.FixVal(jsn.GetValue("func_" + i.ToString()));
+            Items[i].IgnoreBalance = modFunc.FixVal(jsn.GetValue("ignr_bal_" + i.ToString())) == 1;
+            Items[i].Group = modFunc.FixVal(jsn.GetValue("group_" + i.ToString()));
           }
         }
 
@@ -94,11 +94,11 @@ namespace Zajel
           {
             Act.Obrilio.Transaction.Kaid.Clear();
             int nFound = 0;
-            for (int i = 0; i < Kids.Length; i++)
+            for (int i = 0; i < Items.Length; i++)
             {
-              if (Kids[i].AccId != 0 && Kids[i].Amount != 0 && Kids[i].Group == gr)
+              if (Items[i].AccId != 0 && Items[i].Amount != 0 && Items[i].Group == gr)
               {
-                Act.Obrilio.Transaction.Kaid.Add_Item(Kids[i].AccId, Kids[i].Amount, Kids[i].Desc, Kids[i].Code, Ccy, Kids[i].Chq, Func: Kids[i].Func, IgnoreBalance: Kids[i].IgnoreBalance);
+                Act.Obrilio.Transaction.Kaid.Add_Item(Items[i].AccId, Items[i].Amount, Items[i].Desc, Items[i].Code, Ccy, Items[i].Chq, Func: Items[i].Func, IgnoreBalance: Items[i].IgnoreBalance);
                 nFound++;
               }
             }
@@ -146,12 +146,12 @@ namespace Zajel
         int Reserves = 0;
         if (nErr == 0)
         {
-          for (int i = 0; i < Kids.Length; i++)
+          for (int i = 0; i < Items.Length; i++)
           {
-            MilaVio.clsStructer.AcTypeInfo acc = Act.Obrilio.Account.Get_Ac_TypeInfo(Kids[i].AccId);
-            if (Kids[i].AccId > 0 && acc.AccType != 4 && Kids[i].Amount > 0)
+            MilaVio.clsStructer.AcTypeInfo acc = Act.Obrilio.Account.Get_Ac_TypeInfo(Items[i].AccId);
+            if (Items[i].AccId > 0 && acc.AccType != 4 && Items[i].Amount > 0)
             {
-              Add_Trmp_Res(Act, MainKaidId, Kids[i].AccId, Kids[i].Amount, Kids[i].Desc, Token);
+              Add_Temp_Res(Act, MainKaidId, Items[i].AccId, Items[i].Amount, Items[i].Desc, Token);
               Reserves++;
             }
           }
@@ -179,7 +179,7 @@ namespace Zajel
       return sRet;
     }
 
-    private bool Add_Trmp_Res(Active Act, long LocalTrans, long AccId, long Amount, string Desc, string Token)
+    private bool Add_Temp_Res(Active Act, long LocalTrans, long AccId, long Amount, string Desc, string Token)
     {
       bool bRet = false;
       int ResType = modFunc.FixVal(Act.Obrilio.System.SystemValue_Get("Const_ResRMT"));

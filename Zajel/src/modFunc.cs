@@ -21,16 +21,14 @@ namespace Zajel
         {
             return System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
         }
-        internal static string FinalResult(string txt, bool shotText, bool ForceShort = false)
+        internal static string FinalResult(string txt, bool shortText, bool ForceShort = false)
         {
             string r = "{✓" + txt.Replace("\"", "'") + "✓}";
-            r = r.Replace("♪ : ", "♪:");
             r = r.Replace("♪ : ", "♪:");
             r = r.Replace(": ♪", ":♪");
             r = r.Replace("  ♪", "♪");
             r = r.Replace(" ♪", "♪");
-            r = r.Replace("♪", "♪");
-            if (shotText | ForceShort)
+            if (shortText | ForceShort)
             {
                 r = r.Replace("✓", "");
             }
@@ -124,12 +122,11 @@ namespace Zajel
             }
             return r;
         }
-        internal static void CompressImage(string SoucePath, string DestPath, int quality)
+        internal static void CompressImage(string SourcePath, string DestPath, int quality)
         {
-            string imgName = System.IO.Path.GetFileName(SoucePath);
             try
             {
-                using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(SoucePath))
+                using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(SourcePath))
                 {
                     System.Drawing.Imaging.ImageCodecInfo jpgEncoder = GetEncoder(System.Drawing.Imaging.ImageFormat.Jpeg);
                     System.Drawing.Imaging.Encoder myEncoder = System.Drawing.Imaging.Encoder.Quality;

@@ -165,13 +165,13 @@ public class AccountCommandTests
             png = ms.ToArray();
         }
         TestDb.Exec("ZTS_SG", "INSERT INTO ECS_Signature(SG_AccId, SG_Active, SG_Image1) VALUES (1002, 1, 0x" + BitConverter.ToString(png).Replace("-", "") + ")");
-        var j = Zj.J(G.Account.Get_Sigin(act, 1002, 20));
+        var j = Zj.J(G.Account.Get_Sign(act, 1002, 20));
         Assert.Equal(0, j["error"]);
         Assert.Equal("1002", j["acc_num"]);
         byte[] jpg = Convert.FromBase64String((string)j["sign"]);
         Assert.Equal(new byte[] { 0xFF, 0xD8 }, new[] { jpg[0], jpg[1] });
         using (var img = Image.FromStream(new MemoryStream(jpg))) Assert.Equal(640, img.Width);
-        Assert.Equal(194, Zj.J(G.Account.Get_Sigin(act, 1003, 20))["error"]);
+        Assert.Equal(194, Zj.J(G.Account.Get_Sign(act, 1003, 20))["error"]);
     }
 
     [Fact]
