@@ -196,11 +196,11 @@ namespace MilaVio
                 Int64 Balance1 = modFunc.FixLong(DT.Rows[i]["Balance"]);
                 if (flg == 0)
                 {
-                    Int64 Creadit = 0;
+                    Int64 Credit = 0;
                     Int64 Facility = 0;
                     Int64 Restricted = 0;
-                    p_Glb.Transaction.Internal_GetBalanceDetailed(ACID, ref Creadit, ref Facility, ref Restricted);
-                    Int64 AmountBefor = 0;
+                    p_Glb.Transaction.Internal_GetBalanceDetailed(ACID, ref Credit, ref Facility, ref Restricted);
+                    Int64 AmountBefore = 0;
                     for(int j=i;j>=0;j--)
                     {
                         int flg2 = modFunc.FixInt(DT.Rows[j]["flg"]);
@@ -208,12 +208,12 @@ namespace MilaVio
                         Int64 Amount = modFunc.FixLong(DT.Rows[j]["Amount"]);
                         if (flg2 == 0 && ACID == ACID2)
                         {
-                            Balance1 = Balance1- AmountBefor;
+                            Balance1 = Balance1- AmountBefore;
                             DT.Rows[j]["Balance"] = Balance1;
                             DT.Rows[j]["Res"] = Restricted;
                             DT.Rows[j]["Faci"] = Facility;
                             DT.Rows[j]["flg"] = 1;
-                            AmountBefor = Amount;
+                            AmountBefore = Amount;
                         }
                     }
                 }

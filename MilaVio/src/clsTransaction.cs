@@ -101,10 +101,10 @@ namespace MilaVio
             mm = mm.Substring(mm.Length - 2);
             string yyyy = "0000" + Year.ToString();
             yyyy = yyyy.Substring(yyyy.Length - 4);
-            string oo = "0000" + Brn.ToString();
-            oo = oo.Substring(oo.Length - 2);
+            string branch = "0000" + Brn.ToString();
+            branch = branch.Substring(branch.Length - 2);
             // Always 10 digits: ddMMyyyy plus a two-digit branch.
-            string nums = dd + mm + yyyy + oo;
+            string nums = dd + mm + yyyy + branch;
 
 
             string KDE = "";

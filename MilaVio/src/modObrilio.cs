@@ -295,25 +295,25 @@ namespace MilaVio
         }
         public bool Check_Permission(string Pr, long User_Id = 0)
         {
-            bool Check_Permission = false;
+            bool ret = false;
             if (User_Id == 0) User_Id = p_Glb.Vars.p_Current_User_Id;
             p_Glb.Vars.p_Business_Date = modFunc.FixDate(Internal_GetSystemValue("Sys_BusinessDate"));
             if ((p_Glb.Vars.p_CheckPass | User_Id < 0))
-                Check_Permission = true;
+                ret = true;
             else
             {
                 try
                 {
                     string sql = "Select * from {0}.dbo.ECS_User_Permission Where UP_User_Id={1} and UP_Function_Id='{2}'";
                     DataTable dt = p_Glb.DB.FillDataTable(string.Format(sql, p_Glb.Vars.p_Database_Live, User_Id, modFunc.FixNull(Pr).Replace("'", "''")));
-                    Check_Permission = dt.Rows.Count > 0; 
+                    ret = dt.Rows.Count > 0; 
                 }
                 catch (Exception)
                 {
                 }
             }
-            if (p_Glb.Vars.p_Is_System_User) Check_Permission = true;
-            return Check_Permission;
+            if (p_Glb.Vars.p_Is_System_User) ret = true;
+            return ret;
         }
         public string Get_LastDatabase(string db, string Server)
         {
@@ -409,7 +409,7 @@ namespace MilaVio
          }
         void RunOnce()
         {
-            modFixDB db = new modFixDB(p_Glb);
+            new modFixDB(p_Glb);
          }
         public bool IsDebug()
         {

@@ -90,7 +90,7 @@ namespace MilaVio
             Int64 Balance = 0;
             Int64 ClimitTemp = 0;
             Int64 DlimitTemp = 0;
-            Int64 LimitTemp3 = 0;
+            Int64 FlimitTemp = 0;
             double ExRate = 1;
             Int64 Differ = 0;
             bool BalanceSufficient = false;
@@ -235,7 +235,7 @@ namespace MilaVio
             }
             else
             {
-                p_Glb.Users.Get_User_Limit(User2_Id, ref ClimitTemp, ref DlimitTemp, ref LimitTemp3);
+                p_Glb.Users.Get_User_Limit(User2_Id, ref ClimitTemp, ref DlimitTemp, ref FlimitTemp);
             }
             // The user limit is compared against the absolute amount for debits and the signed
             // amount for credits, but it only raises an error when AutoResVal is non-zero. Because
@@ -284,9 +284,9 @@ namespace MilaVio
                         p_Glb.Vars.p_ErrorNumber = 9217; // لا يوجد خصم مبلغ قيمة المبلغ بالعملة المحلية وذلك لعدم وجود سعر بيع لهذا الصنف بالنسبة للعملة المحلية
                     double ExRate_T = modFunc.FixDouble(modFunc.Format("0.0000000000", ExRate, 1));
                     int CCY_NT_Power = 0, CCY_NDeg = 0;
-                    string CCyNam = "", CCyNam1 = "", CCyNum = "";
+                    string CCyNam = "", CCyFormat = "", CCySymbol = "";
 
-                    p_Glb.Obrilio.int_fill_CCY_Details(CurrencyID, ref CCyNam, ref CCyNam1, ref CCY_NT_Power, ref CCyNum);
+                    p_Glb.Obrilio.int_fill_CCY_Details(CurrencyID, ref CCyNam, ref CCyFormat, ref CCY_NT_Power, ref CCySymbol);
 
                     // The equivalent amount is in local minor units. Example: local power 1000,
                     // currency power 100, rate 3.5 and Amount 200 give Trans_AccAm = 10 * 200 *

@@ -51,7 +51,7 @@ namespace Zajel
         int p = 0;
         p_count = 0;
         string[] v = new string[txt.Split(',').Length];
-        bool isspace = false;
+        bool inQuotes = false;
         string tmp = "";
 
         for (int i = 0; i < txt.Length; i++)
@@ -60,9 +60,9 @@ namespace Zajel
           tmp += ch;
           if (ch == "♪")
           {
-            isspace = !isspace;
+            inQuotes = !inQuotes;
           }
-          if (isspace == false && ch == ",")
+          if (inQuotes == false && ch == ",")
           {
             p++;
             //Add new item 
@@ -78,7 +78,7 @@ namespace Zajel
         foreach (string m in v)
         {
           string c = m + ":";
-          var arr = mySplit(c);
+          var arr = SplitKeyValue(c);
           string k = arr[0].Trim().Replace("\"", "");
           if (k != "")
           {
@@ -92,7 +92,7 @@ namespace Zajel
         foreach (string m in v)
         {
           string c = m + ":";
-          var arr = mySplit(c);
+          var arr = SplitKeyValue(c);
           string k = arr[0].Trim().Replace("\"", "");
           string sValue = arr[1].Trim().Replace("\"","");
           if (k != "")
@@ -106,18 +106,18 @@ namespace Zajel
       }
     }
 
-    private string[] mySplit(string txt)
+    private string[] SplitKeyValue(string txt)
     {
       string sRet = "";
-      int uc = 0;
+      int quoted = 0;
       for (int i = 0; i < txt.Length; i++)
       {
         string ch = txt.Substring(i, 1);
         if ((ch == "♪" | ch == "\""))
         {
-          uc = Math.Abs(uc - 1);
+          quoted = Math.Abs(quoted - 1);
         }
-        if (ch == ":" & uc == 0)
+        if (ch == ":" & quoted == 0)
         {
           ch = "Ǣ";
         }
