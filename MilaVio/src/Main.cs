@@ -142,7 +142,7 @@ namespace MilaVio
             p_Glb.Vars.p_ErrorNumber = 0;
             p_Glb.Vars.p_ErrorAccId = 0;
             p_Glb.Vars.p_Error_Desc = null;
-            p_Glb.Vars.p_hasError = false;
+            p_Glb.Vars.p_ExecuteOk = false;
             p_Glb.Vars.p_Jornal_manual = false;
         }
 

@@ -738,7 +738,7 @@ namespace MilaVio
 
             public string p_Fina_Path;
 
-            public bool p_hasError;
+            public bool p_ExecuteOk;
 
             public string mdb_ccTrusts;
 

@@ -77,13 +77,13 @@ namespace MilaVio
             return ID;
         }
         /// <summary>
-        /// Returns true on success and false on failure or a closed connection; p_hasError and
+        /// Returns true on success and false on failure or a closed connection; p_ExecuteOk and
         /// p_Error_Desc keep that outcome.
         /// </summary>
         public bool ExecuteNonQuery(string sql)
         {
             p_Glb.Vars.p_Error_Desc="";
-            p_Glb.Vars.p_hasError = true;
+            p_Glb.Vars.p_ExecuteOk = true;
             if (p_Glb.Vars.p_Conn.State == ConnectionState.Open)
             {
                 SqlCommand cmdI = new SqlCommand(sql, p_Glb.Vars.p_Conn);
@@ -94,17 +94,17 @@ namespace MilaVio
                 }
                 catch (Exception e)
                 {
-                    p_Glb.Vars.p_hasError = false;
+                    p_Glb.Vars.p_ExecuteOk = false;
                     p_Glb.Vars.p_Error_Desc = e.Message.ToString();
                 }
                 cmdI.Dispose();
             }
             else
             {
-                p_Glb.Vars.p_hasError = false;
+                p_Glb.Vars.p_ExecuteOk = false;
                 p_Glb.Vars.p_Error_Desc = "Connection Close!";
             }
-            return p_Glb.Vars.p_hasError;
+            return p_Glb.Vars.p_ExecuteOk;
         }
         /// <summary>
         /// The same as ExecuteNonQuery(sql), with the values passed as parameters.
@@ -112,20 +112,20 @@ namespace MilaVio
         public bool ExecuteNonQuery(string sql, params SqlParameter[] prm)
         {
             p_Glb.Vars.p_Error_Desc = "";
-            p_Glb.Vars.p_hasError = false;
+            p_Glb.Vars.p_ExecuteOk = false;
             if (p_Glb.Vars.p_Conn.State == ConnectionState.Open)
             {
                 SqlCommand cmdI = new SqlCommand(sql, p_Glb.Vars.p_Conn);
                 cmdI.CommandTimeout = p_Glb.Vars.p_SystemTimeout;
                 cmdI.Parameters.AddRange(prm);
-                try { cmdI.ExecuteNonQuery(); p_Glb.Vars.p_hasError = true; }
+                try { cmdI.ExecuteNonQuery(); p_Glb.Vars.p_ExecuteOk = true; }
                 catch (Exception e) { p_Glb.Vars.p_Error_Desc = e.Message; }
                 cmdI.Parameters.Clear();
                 cmdI.Dispose();
             }
             else
                 p_Glb.Vars.p_Error_Desc = "Connection Close!";
-            return p_Glb.Vars.p_hasError;
+            return p_Glb.Vars.p_ExecuteOk;
         }
         /// <summary>
         /// Runs only when AutoBeginTrans or force is set; errors land in ExecuteNonQuery's flags
