@@ -271,7 +271,7 @@ CREATE TABLE ECS_Chq_State (
   CONSTRAINT PK_ECS_Chq_State PRIMARY KEY (CS_Id)
 )
 GO
--- SO_Contract_Id <> 0: a loan instalment (modStndingOrder filters on = 0 / <> 0).
+-- SO_Contract_Id <> 0: a loan instalment (modStandingOrder filters on = 0 / <> 0).
 CREATE TABLE ECS_StandingOrder (
   SO_Id bigint IDENTITY(1,1) NOT NULL,
   SO_Priority int DEFAULT 0,
