@@ -520,7 +520,6 @@ namespace Zajel
         }
         private void init()
         {
-            clsSecBase64.ReSec(clsSecBase64.Sec64("Tarek طارق"));
             ZajelVer = GetType().Assembly.GetName().Version.ToString();
             try
             {
