@@ -321,11 +321,11 @@ namespace Zajel
                 }
                 if (Cnt > 0)
                 {
-                    Obrilio.Data.ExecuteNonQuery($"UPDATE RMT_Users SET Name = N'{SqlStr(UserName)}',LastLogin = CONVERT(DATETIME, '{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}', 102)WHERE(Us_Id = {ord.UserId})AND(Br_Id = {ord.Br_From})");
+                    Obrilio.Data.ExecuteNonQuery($"UPDATE RMT_Users SET Name = N'{modFunc.SqlText(UserName)}',LastLogin = CONVERT(DATETIME, '{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}', 102)WHERE(Us_Id = {ord.UserId})AND(Br_Id = {ord.Br_From})");
                 }
                 else
                 {
-                    Obrilio.Data.ExecuteNonQuery($"INSERT INTO RMT_Users(Us_Id,Br_Id,Name,Active,LastLogin)VALUES({ord.UserId},{ord.Br_From},N'{SqlStr(UserName)}',1,CONVERT(DATETIME,'{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}',102))");
+                    Obrilio.Data.ExecuteNonQuery($"INSERT INTO RMT_Users(Us_Id,Br_Id,Name,Active,LastLogin)VALUES({ord.UserId},{ord.Br_From},N'{modFunc.SqlText(UserName)}',1,CONVERT(DATETIME,'{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}',102))");
                 }
                 Res.UserId = ord.UserId;
                 Res.BranchId = ord.Br_From;
@@ -371,17 +371,13 @@ namespace Zajel
         {
             Add_IIS_Log($"Dispose.......");
         }
-        private static string SqlStr(string txt)
-        {
-            return (txt ?? "").Replace("'", "''");
-        }
         private bool Add_Obrilio_Log(MilaVio.Main mzn, string func, string request, string keytok, string result, long Kaid, string AccNum1, string AccNum2, int CCy, int Flag, int userId)
         {
             bool r = true;
             try
             {
                 string txt = "INSERT INTO Dordanor_Waseet_Log(wst_func,wst_request,wst_key_token,wst_result,wst_Kaid,wst_AcNum1,wst_AcNum2,wst_CCY,wst_Flag,wst_user)VALUES(N'{0}',N'{1}',N'{2}',N'{3}',{4},N'{5}',N'{6}',{7},{8},{9})";
-                mzn.Data.ExecuteNonQuery(string.Format(txt, SqlStr(func), SqlStr(request), SqlStr(keytok), SqlStr(result), Kaid, SqlStr(AccNum1), SqlStr(AccNum2), CCy, Flag, userId));
+                mzn.Data.ExecuteNonQuery(string.Format(txt, modFunc.SqlText(func), modFunc.SqlText(request), modFunc.SqlText(keytok), modFunc.SqlText(result), Kaid, modFunc.SqlText(AccNum1), modFunc.SqlText(AccNum2), CCy, Flag, userId));
             }
             catch (Exception ) { r = false; }
             return r;
@@ -460,10 +456,10 @@ namespace Zajel
                 try
                 {
                     Obrilio.System.OpenAdvance("667788");
-                    dt = Obrilio.Data.Fill_Table($"SELECT * FROM RMT_Orders WHERE OrderId=N'{SqlStr(Res.Order)}'");
+                    dt = Obrilio.Data.Fill_Table($"SELECT * FROM RMT_Orders WHERE OrderId=N'{modFunc.SqlText(Res.Order)}'");
                     if (dt.Rows.Count == 0)
                     {
-                        Obrilio.Data.ExecuteNonQuery($"INSERT INTO RMT_Orders(OrderId,OrdDate)VALUES(N'{SqlStr(Res.Order)}','{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}')");
+                        Obrilio.Data.ExecuteNonQuery($"INSERT INTO RMT_Orders(OrderId,OrdDate)VALUES(N'{modFunc.SqlText(Res.Order)}','{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}')");
                     }
                     else
                     {

@@ -130,7 +130,7 @@ namespace Zajel
                 {
                   string sql1 = "UPDATE ECS_Transaction_Group SET TG_BranchId={1},TG_Rmt_Tr_Id={2},TG_Rmt_Usr={3},TG_Rmt_Side=2,TG_token=N'{4}' WHERE TG_Id={0}";
                   Act.Obrilio.System.OpenAdvance("667788");
-                  Act.Obrilio.Data.ExecuteNonQuery(string.Format(sql1, nRet, Act.BranchId, KaidRmt, Act.UserId, SqlText(Token)));
+                  Act.Obrilio.Data.ExecuteNonQuery(string.Format(sql1, nRet, Act.BranchId, KaidRmt, Act.UserId, modFunc.SqlText(Token)));
                 }
                 catch (Exception)
                 {
@@ -186,7 +186,7 @@ namespace Zajel
       long nRet = Act.Obrilio.Resierve.Add(AccId, Amount, ResType, Desc + " - من فرع " + Act.BranchId.ToString());
       string sql_Trans = "INSERT INTO RMT_Res_Kaid(Kid_Id,AccId,ResId,Brn,token,state,Amount)VALUES({0},{1},{2},{3},N'{4}',{5},{6})";
       Act.Obrilio.System.OpenAdvance("667788");
-      Act.Obrilio.Data.ExecuteNonQuery(string.Format(sql_Trans, LocalTrans, AccId, nRet, Act.BranchId, SqlText(Token), 1, Amount));
+      Act.Obrilio.Data.ExecuteNonQuery(string.Format(sql_Trans, LocalTrans, AccId, nRet, Act.BranchId, modFunc.SqlText(Token), 1, Amount));
       if (Act.BranchId > 0)
       {
         sql_Trans = "UPDATE ECS_Transaction_Group SET TG_Rmt_Usr = {1} WHERE(TG_Id = {0})";
@@ -228,11 +228,6 @@ namespace Zajel
       return sRet;
     }
 
-    private static string SqlText(string s)
-    {
-      return s == null ? "" : s.Replace("'", "''");
-    }
-
     public string ReleaseRes(Active Act, string Token)
     {
       string sRet = "";
@@ -242,7 +237,7 @@ namespace Zajel
 
       string sql = "SELECT AccId,ResId,State FROM RMT_Res_Kaid WHERE(token = N'{0}')";
       Act.Obrilio.System.OpenAdvance("667788");
-      dt = Act.Obrilio.Data.Fill_Table(string.Format(sql, SqlText(Token)));
+      dt = Act.Obrilio.Data.Fill_Table(string.Format(sql, modFunc.SqlText(Token)));
       if (dt.Rows.Count > 0)
       {
         Act.Obrilio.Data.BeginTrans();
@@ -265,7 +260,7 @@ namespace Zajel
 
             sql = "UPDATE RMT_Res_Kaid SET State = 0 WHERE(token = N'{0}')";
             Act.Obrilio.System.OpenAdvance("667788");
-            Act.Obrilio.Data.ExecuteNonQuery(string.Format(sql, SqlText(Token)));
+            Act.Obrilio.Data.ExecuteNonQuery(string.Format(sql, modFunc.SqlText(Token)));
             Act.Obrilio.Data.Commit();
             sRet = modFunc.errTag;
             sRet += string.Format(",✓  ♪remove♪ : 1");
@@ -298,7 +293,7 @@ namespace Zajel
       string sErrDesc = "";
 
       string sql = "SELECT TG_Id FROM ECS_Transaction_Group WHERE(TG_token = N'{0}')GROUP BY TG_Id ORDER BY TG_Id";
-      DataTable dt = Act.Obrilio.Data.Fill_Table(string.Format(sql, SqlText(Token)));
+      DataTable dt = Act.Obrilio.Data.Fill_Table(string.Format(sql, modFunc.SqlText(Token)));
       if (dt.Rows.Count > 0)
       {
         if (test == 0)

@@ -101,6 +101,10 @@ namespace Zajel
         {
             return FixNull(txt).Replace("♪", "'");
         }
+        internal static string SqlText(string txt)
+        {
+            return (txt ?? "").Replace("'", "''");
+        }
         internal static string SimpleSecrit(string data)
         {
             string ch = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
